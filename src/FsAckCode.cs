@@ -34,5 +34,6 @@ namespace HyperVBackup
         FS_ACK_UMOUNT_FC_LUN_FAILD = 25,
         FS_ACK_GET_LUN_DISK_INFO_FAILED = 26,
         FS_ACK_WRITE_DISK_DATA_FAILED = 27,
+        FS_ACK_AUTH_FAILED = 28,
     }
 }

@@ -9,5 +9,6 @@ namespace HyperVBackup
         FS_RM_FULL = 0,
         FS_RM_INCR = 1,
         HYPERV_RM_MNT = 2,//mount fc disk
+        HYPERV_RM_LANFREE = 1,
     }
 }

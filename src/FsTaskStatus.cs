@@ -15,5 +15,6 @@ namespace HyperVBackup
         FS_TS_TRANS_DATA = 6,
         FS_TS_PREPARING_DATA = 7,
         FS_TS_MERG_DATA = 8,
+        FS_TS_WAITTING = 9,
     }
 }

@@ -9,7 +9,6 @@ using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Sockets;
-using CLRCompress;
 
 namespace HyperVBackup
 {

@@ -12,7 +12,6 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Management.Automation;
 using System.Xml;
-using clr_compress;
 using Newtonsoft.Json;
 
 namespace HyperVBackup

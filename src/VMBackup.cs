@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using System.Management;
-using System.Management.Instrumentation;
 using CommonUtil;
 using System.Threading;
 using System.Security.Cryptography;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Management;
 using System.Xml;
-using CommonUtil;
+using HyperVBackup.CommonUtil;
 
 namespace HyperVBackup {
     /// <summary>

@@ -194,7 +194,7 @@ namespace HyperVBackup
             byte[] compress_buffer = new  byte[compress_buffer_size];
 
             ClrCompress.ClrDsCompress  dscompress = new ClrCompress.ClrDsCompress();
-            if (m_compress_mode == (int)ComprssMode.CM_LZO && is_compressed == true)
+            if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed == true)
             {
                 // The decompressor keeps state across chunks, so it is initialised once per file
                 // and ended after the loop.
@@ -214,7 +214,7 @@ namespace HyperVBackup
                     }
 
                     ulong buffer_size = m_buffer_size;
-                    if (m_compress_mode == (int)ComprssMode.CM_LZO && is_compressed == true)
+                    if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed == true)
                     {
                         FsCompressAction action = FsCompressAction.LZOP_RUN;
                         // The last chunk is usually shorter than the buffer, so only the bytes
@@ -272,7 +272,7 @@ namespace HyperVBackup
             writeFile.Flush();
             writeFile.Close();
             writeFile.Dispose();
-            if (m_compress_mode == (int)ComprssMode.CM_LZO && is_compressed == true)
+            if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed == true)
             {
                 dscompress.ClrDsCompressEnd();
             }

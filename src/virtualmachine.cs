@@ -358,9 +358,9 @@ namespace HyperVBackup
                 int read_buffer_read_length = 0;
                 ClrDsCompress compress = new ClrDsCompress();
 
-                if (m_compress_mode == (int)FsCompressMode.FS_LZO_MODE)
+                if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP)
                 {
-                    compress.ClrDsCompressInit((int)FsCompressMode.FS_LZO_MODE);//lzo
+                    compress.ClrDsCompressInit((int)FsCompressMode.COMPRESS_WITH_LZOP);//lzo
                 }
 
                 while (true)
@@ -377,7 +377,7 @@ namespace HyperVBackup
                         long complete_size = 0;
                         ulong clr_src_len = (ulong)read_buffer_size;
 
-                        if (m_compress_mode == (int)FsCompressMode.FS_LZO_MODE)
+                        if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP)
                         {
                             FsCompressAction actin = FsCompressAction.LZOP_RUN;
                             // A short read is taken as the last block of the file, so the
@@ -442,7 +442,7 @@ namespace HyperVBackup
 
                 // The compressor is ended and both streams closed even after an error or cancel,
                 // before the outer loop stops.
-                if (m_compress_mode == (int)FsCompressMode.FS_LZO_MODE)
+                if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP)
                 {
                     compress.ClrDsCompressEnd();
                 }

@@ -1,0 +1,72 @@
+using System.Management;
+using System.Threading;
+
+namespace HyperVBackup.CommonUtil
+{
+    /// <summary>
+    /// WMI helpers shared by the classes that drive the Hyper-V virtualization provider.
+    /// </summary>
+    static class Utility
+    {
+        // Msvm_ConcreteJob JobState values.
+        private const ushort JobStarting = 3;
+        private const ushort JobRunning = 4;
+        private const ushort JobCompletedState = 7;
+
+        /// <summary>
+        /// The first instance of a service class, such as Msvm_VirtualSystemManagementService, or
+        /// null when the provider has none.
+        /// </summary>
+        public static ManagementObject GetServiceObject(ManagementScope scope, string serviceName)
+        {
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * FROM " + serviceName));
+            ManagementObject service = null;
+            foreach (ManagementObject obj in searcher.Get())
+            {
+                service = obj;
+                break;
+            }
+            searcher.Dispose();
+            return service;
+        }
+
+        /// <summary>
+        /// The Msvm_ComputerSystem whose Name is vmid, or null when no machine has that id.
+        /// </summary>
+        public static ManagementObject GetTargetComputer(string vmid, ManagementScope scope)
+        {
+            string query = string.Format("SELECT * FROM Msvm_ComputerSystem WHERE Name='{0}'", vmid);
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
+            ManagementObject computer = null;
+            foreach (ManagementObject obj in searcher.Get())
+            {
+                computer = obj;
+                break;
+            }
+            searcher.Dispose();
+            return computer;
+        }
+
+        /// <summary>
+        /// Waits for the job named in the Job out parameter of a method that returned Started, and
+        /// tells whether it completed.
+        /// </summary>
+        public static bool JobCompleted(ManagementBaseObject outParams, ManagementScope scope)
+        {
+            string jobPath = (string)outParams["Job"];
+            ManagementObject job = new ManagementObject(jobPath);
+            while ((ushort)job["JobState"] == JobStarting || (ushort)job["JobState"] == JobRunning)
+            {
+                Thread.Sleep(1000);
+                job = new ManagementObject(jobPath);
+            }
+
+            if ((ushort)job["JobState"] != JobCompletedState)
+            {
+                HVBLog.WriteLine(string.Format("Job failed, ErrorCode:{0}, ErrorDescription:{1}", job["ErrorCode"], job["ErrorDescription"]));
+                return false;
+            }
+            return true;
+        }
+    }
+}
