@@ -15,6 +15,8 @@ namespace HyperVBackup
             IntPtr buffer = Marshal.AllocHGlobal(size);
             try
             {
+                // Zeroed first: an array field left null is not written by the marshaller.
+                Marshal.Copy(bytes, 0, buffer, size);
                 Marshal.StructureToPtr(obj, buffer, false);
                 Marshal.Copy(buffer, bytes, 0, size);
             }

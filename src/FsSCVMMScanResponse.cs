@@ -7,8 +7,10 @@ namespace HyperVBackup
         public int ret_error_code;
         public int scan_result_len;
         /// <summary>
-        /// 1048576-byte inline buffer; scan_result_len gives how many bytes are used.
+        /// 1048576 bytes on the wire; scan_result_len gives how many are used. They are marshalled
+        /// from an array, since Mono refuses a value type bigger than 1 MB.
         /// </summary>
-        public fixed byte result_json_data[(1024*1024)];//1mb
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 1024 * 1024)]
+        public byte[] result_json_data;//1mb
     }
 }

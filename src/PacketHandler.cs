@@ -982,7 +982,9 @@ namespace HyperVBackup
                 
                 FsSCVMMScanResponse stmmScanResponse = new FsSCVMMScanResponse();
                 stmmScanResponse.ret_error_code = 0;
-                stmmScanResponse.scan_result_len = SetSCVMMResponseData(stmmScanResponse.result_json_data , stAgentBasicInfo);
+                stmmScanResponse.result_json_data = new byte[MAX_SCVMMOBJ_SIZE];
+                fixed (byte* des = stmmScanResponse.result_json_data)
+                    stmmScanResponse.scan_result_len = SetSCVMMResponseData(des, stAgentBasicInfo);
 
                 FsAckPacket stAckPact = new FsAckPacket();
                 stAckPact.ack_code = FsAckCode.FS_ACK_OK;
