@@ -37,6 +37,18 @@ namespace System.Management
                             string id = Guid.NewGuid().ToString().ToUpper();
                             string time = DateTime.Now.ToString("M/d/yyyy - h:mm:ss tt", CultureInfo.InvariantCulture);
                             vm.Add(new XElement("snapshot", new XAttribute("id", id), new XAttribute("name", Attr(vm, "name") + " - (" + time + ")")));
+                            // From now on the machine writes to a new differencing disk beside each
+                            // of its disks, named <disk>_<snapshot id>.avhd.
+                            foreach (XElement disk in vm.Elements("disk").Where(d => Attr(d, "path") != ""))
+                            {
+                                string parent = Attr(disk, "path");
+                                string child = parent.Substring(0, parent.Length - Path.GetExtension(parent).Length) + "_" + id + ".avhd";
+                                XElement parentVhd = FindVhd(host, parent);
+                                File.Create(child).Dispose();
+                                host.Add(new XElement("vhd", new XAttribute("path", child), new XAttribute("parent", NameOf(parent)), new XAttribute("type", "4"),
+                                    new XAttribute("size", parentVhd == null ? new FileInfo(parent).Length.ToString() : Attr(parentVhd, "size", new FileInfo(parent).Length.ToString()))));
+                                disk.SetAttributeValue("path", child);
+                            }
                             outParams["SnapshotSettingData"] = PathOf(host, "Msvm_VirtualSystemSettingData", "InstanceID", "Microsoft:" + id);
                         }
                         break;
