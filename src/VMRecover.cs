@@ -758,8 +758,8 @@ namespace HyperVBackup
         {
             ManagementScope scope = SystemService.GetInstance().GetManagementScope();
             // Builds the chain from the given disk up to its base as child/parent pairs in
-            // child-first order. The last pair has an empty parent. For example, c.avhd to b.avhd
-            // to a.vhd gives (c,b), (b,a), (a,"").
+            // child-first order. The base reports no parent, so the walk returns false there
+            // without a pair for it. For example, c.avhd to b.avhd to a.vhd gives (c,b), (b,a).
             out_disk_pair_list.Clear();
             string parent_path = "";
             long max_size = 0;
@@ -880,8 +880,7 @@ namespace HyperVBackup
                     string child_path = m_vmInfo.disksInfo[i].path;
                     List<disk_path_parent_pair> disk_pair_list = new List<disk_path_parent_pair>();
                     GetdiskParentPath(child_path, ref disk_pair_list);
-                    // The pair list ends with a (base, "") pair, so merging that last pair fails
-                    // the File.Exists check on an empty path.
+                    // The walk's false result at the base is ignored; every pair it gave is merged.
                     if (!MergeDiskByPath(disk_pair_list))
                     {
                         HVBLog.WriteLine(String.Format("Failed to merge disk chain, child disk path[{0}]", child_path));
