@@ -1215,11 +1215,12 @@ namespace HyperVBackup
             }
         }
 
-        private unsafe FsAckCode DoWriteFileData(FsVmBackupConfigInfo config_info)
+        // The config struct is near 1 MB, more than Mono passes as an argument, so it goes by pointer.
+        private unsafe FsAckCode DoWriteFileData(FsVmBackupConfigInfo* config_info)
         {
 
-            string relativepath = CommonUtil2.BytesToString(config_info.relative_storage_path, 256);
-            string filename = CommonUtil2.BytesToString(config_info.config_file_name, 128);
+            string relativepath = CommonUtil2.BytesToString(config_info->relative_storage_path, 256);
+            string filename = CommonUtil2.BytesToString(config_info->config_file_name, 128);
             HVBLog.WriteLine(String.Format("relative dir[" + relativepath + "] file name[" + filename + "]"));
             relativepath = relativepath.Replace('/', '\\');
             HVBLog.WriteLine(String.Format("relative dir[" + relativepath + "] file name[" + filename + "]"));
@@ -1252,7 +1253,7 @@ namespace HyperVBackup
             }
 
             FileStream fs = System.IO.File.Create(fullpath);
-            string filedata = CommonUtil2.BytesToString(config_info.file_data, 1047000);
+            string filedata = CommonUtil2.BytesToString(config_info->file_data, 1047000);
 
             byte[] newdata = System.Text.Encoding.UTF8.GetBytes(filedata);
             fs.Write(newdata, 0, newdata.Length);
@@ -1263,11 +1264,11 @@ namespace HyperVBackup
         }
 
 
-        private unsafe FsAckCode DoParseLocalPointInfo(FsVmBackupConfigInfo config_info, ref localBackupPointInfo backuppoint_info)
+        private unsafe FsAckCode DoParseLocalPointInfo(FsVmBackupConfigInfo* config_info, ref localBackupPointInfo backuppoint_info)
         {
 
-            string relativepath = CommonUtil2.BytesToString(config_info.relative_storage_path, 256);
-            string filename = CommonUtil2.BytesToString(config_info.config_file_name, 128);
+            string relativepath = CommonUtil2.BytesToString(config_info->relative_storage_path, 256);
+            string filename = CommonUtil2.BytesToString(config_info->config_file_name, 128);
             HVBLog.WriteLine(String.Format("relative dir[" + relativepath + "] file name[" + filename + "]"));
             relativepath = relativepath.Replace('/', '\\');
             HVBLog.WriteLine(String.Format("relative dir[" + relativepath + "] file name[" + filename + "]"));
@@ -1384,7 +1385,7 @@ namespace HyperVBackup
             config_point_info._lun_path = config_point_info._full_storage_path = "";
 
 
-            errcode = DoParseLocalPointInfo(config_info, ref config_point_info);
+            errcode = DoParseLocalPointInfo(&config_info, ref config_point_info);
 
             FsVmBackupPointInfo response_point_info = new FsVmBackupPointInfo();
             CommonUtil2.bytecpy_s(response_point_info._bk_uuid, 128, System.Text.Encoding.Default.GetBytes(config_point_info._bk_uuid));
@@ -1576,11 +1577,11 @@ namespace HyperVBackup
             return byteAck;
         }
 
-        private unsafe FsAckCode DoReadFileData(FsVmBackupConfigInfo config_info, ref string out_data_body, ref int out_data_len)
+        private unsafe FsAckCode DoReadFileData(FsVmBackupConfigInfo* config_info, ref string out_data_body, ref int out_data_len)
         {
 
-            string relativepath = CommonUtil2.BytesToString(config_info.relative_storage_path, 256);
-            string filename = CommonUtil2.BytesToString(config_info.config_file_name, 128);
+            string relativepath = CommonUtil2.BytesToString(config_info->relative_storage_path, 256);
+            string filename = CommonUtil2.BytesToString(config_info->config_file_name, 128);
             HVBLog.WriteLine(String.Format("relative dir[" + relativepath + "] file name[" + filename + "]"));
             relativepath = relativepath.Replace('/', '\\');
             HVBLog.WriteLine(String.Format("relative dir[" + relativepath + "] file name[" + filename + "]"));
@@ -1619,7 +1620,7 @@ namespace HyperVBackup
 
             string out_data_body = "";
             int out_data_len = 0;
-            errcode = DoReadFileData(config_info, ref out_data_body, ref out_data_len);
+            errcode = DoReadFileData(&config_info, ref out_data_body, ref out_data_len);
 
             FsVmBackupConfigInfo response_config_info = new FsVmBackupConfigInfo();
             response_config_info.data_len = out_data_len;
@@ -1642,11 +1643,11 @@ namespace HyperVBackup
             return byteAck;
         }
 
-        private byte[] OnWriteConfigFileData(ref byte[] bytesLunInfo)
+        private unsafe byte[] OnWriteConfigFileData(ref byte[] bytesLunInfo)
         {
             FsAckCode errcode = FsAckCode.FS_ACK_OK;
             FsVmBackupConfigInfo config_info = (FsVmBackupConfigInfo)ByteConvertHelper.Bytes2Object(bytesLunInfo, typeof(FsVmBackupConfigInfo));
-            errcode = DoWriteFileData(config_info);
+            errcode = DoWriteFileData(&config_info);
 
             FsAckPacket stAckPact = new FsAckPacket();
             stAckPact.ctrl_code = (int)FsCtrlCode.FS_CTRL_WRITE_CONFIG_FILE;
