@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using HyperVBackup;
 using Xunit;
 
@@ -64,13 +65,7 @@ namespace HVBackup.Tests
                 Assert.Equal(3 * 1024 * 1024 + 123 + 100000UL, progress.taks_progressMyMethod.total_size);
                 Assert.True(File.Exists(Agent.Dir + VmId + "_vmconfig.xml"));
 
-                string[] files = new string[3];
-                for (int i = 0; i < 3; i++)
-                {
-                    FsVmFileInfo file = AgentClient.As<FsVmFileInfo>(client.Call(FsCtrlCode.FS_CTRL_GET_FILES, AgentClient.Data(task, 0)));
-                    files[i] = file.find == 1 ? AgentClient.Text(file.file_path, 256) : null;
-                }
-                Assert.Equal(new[] { "d1.vhd", "data_disk.vhd", null }, files);
+                Assert.Equal(new[] { "d1.vhd", "data_disk.vhd", null }, Files(client, task));
 
                 client.Send(FsCtrlCode.FS_CTRL_GET_DATA, AgentClient.Data(task, FsDataOperation.FS_READ_XML));
                 FsVmDataProcessInfo info = AgentClient.As<FsVmDataProcessInfo>(client.Reply());
@@ -87,6 +82,51 @@ namespace HVBackup.Tests
 
                 client.Send(FsCtrlCode.FS_CTRL_GET_DATA, AgentClient.Data(task, FsDataOperation.FS_READ_DATA, "other.vhd"));
                 Assert.Equal((int)FsAckErrCodeEx.FS_ACK_NO_VHD_ERROR, AgentClient.As<FsVmDataProcessInfo>(client.Reply()).error_code);
+            }
+            Directory.Delete(m_dir, true);
+        }
+
+        private static string[] Files(AgentClient client, string task)
+        {
+            string[] files = new string[3];
+            for (int i = 0; i < 3; i++)
+            {
+                FsVmFileInfo file = AgentClient.As<FsVmFileInfo>(client.Call(FsCtrlCode.FS_CTRL_GET_FILES, AgentClient.Data(task, 0)));
+                files[i] = file.find == 1 ? AgentClient.Text(file.file_path, 256) : null;
+            }
+            return files;
+        }
+
+        [Fact]
+        public void DifferenceBackupCarriesTheDisksNewSinceItsFullBackup()
+        {
+            SetHost();
+            using (AgentClient client = new AgentClient())
+            {
+                string full = Guid.NewGuid().ToString();
+                Backup(client, full, 0, AgentClient.Vm(VmId));
+                Agent.WaitFor(() => client.Progress(full).task_status == (int)FsTaskStatus.FS_TS_FINISH);
+                FsVmTaskInfo progress = client.Progress(full);
+                string label = AgentClient.Text(progress.taks_progressMyMethod.current_disk, 40);
+                Thread.Sleep(1100);
+
+                FsVmInfo vm = AgentClient.Vm(VmId);
+                vm.link_length = 1;
+                AgentClient.Text(vm.last_link_name, 256, label);
+                string diff = Guid.NewGuid().ToString();
+                Backup(client, diff, 0, vm);
+                Agent.WaitFor(() => client.Progress(diff).task_status == (int)FsTaskStatus.FS_TS_FINISH);
+                string[] files = Files(client, diff);
+                Assert.Matches("^d1_[0-9A-F-]{36}\\.avhd$", files[0]);
+                Assert.Matches("^data_disk_[0-9A-F-]{36}\\.avhd$", files[1]);
+                Assert.Null(files[2]);
+                Assert.Contains("Difference Backup Snapshot - (", Agent.Host());
+
+                AgentClient.Text(vm.last_link_name, 256, "1/1/2000 - 1:00:00 AM");
+                string broken = Guid.NewGuid().ToString();
+                Backup(client, broken, 0, vm);
+                Agent.WaitFor(() => client.Progress(broken).task_status == (int)FsTaskStatus.FS_TS_ERROR);
+                Assert.Equal((int)FsErrorCode.FS_ERR_NO_VALID_SNAP_CHAIN, client.Progress(broken).error_code);
             }
             Directory.Delete(m_dir, true);
         }

@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using HyperVBackup;
+using Xunit;
+
+namespace HVBackup.Tests
+{
+    /// <summary>
+    /// FileCopy's resumable transfers through libcurl, against a small HTTP server of the test's
+    /// own: HEAD tells how many bytes it holds, POST appends, GET honours an open range.
+    /// </summary>
+    public sealed class FileCopyTests : IDisposable
+    {
+        private readonly string m_dir = Agent.NewDir(Path.GetTempPath());
+        private readonly HttpListener m_server = new HttpListener();
+        private readonly string m_url;
+        private readonly byte[] m_content = Enumerable.Range(0, 3 * 1024 * 1024 + 17).Select(i => (byte)(i * 131 % 253)).ToArray();
+
+        public FileCopyTests()
+        {
+            HVBLog.LogInit();
+            int port = new Random().Next(20000, 30000);
+            m_url = "http://127.0.0.1:" + port + "/";
+            m_server.Prefixes.Add(m_url);
+            m_server.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            m_server.Close();
+            Directory.Delete(m_dir, true);
+        }
+
+        private void Serve()
+        {
+            while (m_server.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = m_server.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                ThreadPool.QueueUserWorkItem(_ => Answer(context));
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            string file = m_dir + "server/" + context.Request.Url.AbsolutePath.TrimStart('/');
+            long held = File.Exists(file) ? new FileInfo(file).Length : 0;
+            if (context.Request.HttpMethod == "POST")
+            {
+                using (FileStream stored = new FileStream(file, FileMode.Append))
+                    context.Request.InputStream.CopyTo(stored);
+            }
+            else if (context.Request.HttpMethod == "GET")
+            {
+                long from = long.Parse(context.Request.Headers["Range"].Substring("bytes=".Length).TrimEnd('-'));
+                context.Response.StatusCode = 206;
+                byte[] rest = File.ReadAllBytes(file).Skip((int)from).ToArray();
+                context.Response.ContentLength64 = rest.Length;
+                context.Response.OutputStream.Write(rest, 0, rest.Length);
+            }
+            else
+            {
+                context.Response.ContentLength64 = held;
+            }
+            context.Response.Close();
+        }
+
+        [Fact]
+        public void UploadResumesFromTheBytesTheServerHolds()
+        {
+            Directory.CreateDirectory(m_dir + "server");
+            File.WriteAllBytes(m_dir + "disk.vhd", m_content);
+            File.WriteAllBytes(m_dir + "server/disk.vhd", m_content.Take(1000000).ToArray());
+
+            Assert.True(new FileCopy().UploadFile(m_url + "disk.vhd", m_dir + "disk.vhd", "disk.vhd"));
+            Assert.Equal(m_content, File.ReadAllBytes(m_dir + "server/disk.vhd"));
+        }
+
+        [Fact]
+        public void DownloadResumesFromTheBytesAlreadyHere()
+        {
+            Directory.CreateDirectory(m_dir + "server");
+            File.WriteAllBytes(m_dir + "server/disk.vhd", m_content);
+            File.WriteAllBytes(m_dir + "disk.vhd", m_content.Take(1000000).ToArray());
+
+            Assert.True(new FileCopy().DownloadFile(m_url + "disk.vhd", m_dir + "disk.vhd"));
+            Assert.Equal(m_content, File.ReadAllBytes(m_dir + "disk.vhd"));
+        }
+    }
+}
