@@ -182,9 +182,7 @@ namespace HyperVBackup
             if (string.IsNullOrEmpty(switchName))
                 return null;
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualSwitch WHERE Name='{0}'", switchName)));
-            ManagementObject vSwitch = First(searcher.Get());
-            searcher.Dispose();
+            ManagementObject vSwitch = Utility.QueryFirst(scope, string.Format("SELECT * FROM Msvm_VirtualSwitch WHERE Name='{0}'", switchName));
             if (vSwitch == null)
             {
                 HVBLog.WriteLine(string.Format("virtual switch {0} not found, nic is not connected", switchName));
@@ -211,11 +209,7 @@ namespace HyperVBackup
         /// </summary>
         private ManagementObject GetDefaultResource(ManagementScope scope, string className, string subType)
         {
-            string query = string.Format("SELECT * FROM {0} WHERE ResourceSubType='{1}' and InstanceID LIKE '%Default'", className, subType);
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
-            ManagementObject resource = First(searcher.Get());
-            searcher.Dispose();
-            return resource;
+            return Utility.QueryFirst(scope, string.Format("SELECT * FROM {0} WHERE ResourceSubType='{1}' and InstanceID LIKE '%Default'", className, subType));
         }
 
         /// <summary>

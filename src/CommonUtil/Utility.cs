@@ -19,15 +19,7 @@ namespace HyperVBackup.CommonUtil
         /// </summary>
         public static ManagementObject GetServiceObject(ManagementScope scope, string serviceName)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * FROM " + serviceName));
-            ManagementObject service = null;
-            foreach (ManagementObject obj in searcher.Get())
-            {
-                service = obj;
-                break;
-            }
-            searcher.Dispose();
-            return service;
+            return QueryFirst(scope, "SELECT * FROM " + serviceName);
         }
 
         /// <summary>
@@ -35,16 +27,23 @@ namespace HyperVBackup.CommonUtil
         /// </summary>
         public static ManagementObject GetTargetComputer(string vmid, ManagementScope scope)
         {
-            string query = string.Format("SELECT * FROM Msvm_ComputerSystem WHERE Name='{0}'", vmid);
+            return QueryFirst(scope, string.Format("SELECT * FROM Msvm_ComputerSystem WHERE Name='{0}'", vmid));
+        }
+
+        /// <summary>
+        /// The first instance a WQL query finds, or null.
+        /// </summary>
+        public static ManagementObject QueryFirst(ManagementScope scope, string query)
+        {
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
-            ManagementObject computer = null;
+            ManagementObject found = null;
             foreach (ManagementObject obj in searcher.Get())
             {
-                computer = obj;
+                found = obj;
                 break;
             }
             searcher.Dispose();
-            return computer;
+            return found;
         }
 
         /// <summary>
