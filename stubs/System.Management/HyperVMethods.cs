@@ -124,6 +124,7 @@ namespace System.Management
                         }
                         break;
                     case "Msvm_ImageManagementService.GetVirtualHardDiskInfo":
+                    case "Msvm_ImageManagementService.GetVirtualHardDiskSettingData":
                         {
                             string path = (string)inParams["Path"];
                             if (!File.Exists(path))
@@ -139,7 +140,7 @@ namespace System.Management
                             info["ParentPath"] = vhd == null || Attr(vhd, "parent") == "" ? "" : Beside(path, Attr(vhd, "parent"));
                             info["MaxInternalSize"] = ulong.Parse(vhd == null ? length.ToString() : Attr(vhd, "size", length.ToString()));
                             info["FileSize"] = (ulong)length;
-                            outParams["Info"] = info.GetText(TextFormat.CimDtd20);
+                            outParams[method == "GetVirtualHardDiskInfo" ? "Info" : "SettingData"] = info.GetText(TextFormat.CimDtd20);
                             outParams["ReturnValue"] = Completed;
                             return outParams;
                         }
