@@ -12,9 +12,9 @@ namespace HVBackup.Tests
     {
         private const string VmId = "2B7D5C11-2222-4A5B-9C3D-00000000000A";
 
-        private static void SetHost(string disks, string snapshots, string jobs = "")
+        private static void SetHost(string disks, string snapshots, string extra = "")
         {
-            Agent.SetHost("<vm id=\"" + VmId + "\" name=\"app01\" state=\"2\" memory=\"2048\" cpus=\"2\">" + disks + snapshots + "</vm>" + jobs);
+            Agent.SetHost("<vm id=\"" + VmId + "\" name=\"app01\" state=\"2\" memory=\"2048\" cpus=\"2\">" + disks + snapshots + "</vm>" + extra);
         }
 
         [Fact]
