@@ -8,9 +8,7 @@ namespace System.Management
 {
     public enum TextFormat
     {
-        Mof,
-        CimDtd20,
-        WmiDtd20,
+        CimDtd20 = 1,
     }
 
     public class ConnectionOptions
