@@ -4,7 +4,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Xml.Linq;
 using HyperVBackup;
 
@@ -17,14 +16,6 @@ namespace HVBackup
         private static string SanFile
         {
             get { return AppDomain.CurrentDomain.BaseDirectory + "FcSan.xml"; }
-        }
-
-        private static void CopyText(byte* dst, int length, string text)
-        {
-            byte[] bytes = Encoding.ASCII.GetBytes(text);
-            int n = Math.Min(bytes.Length, length - 1);
-            for (int i = 0; i < length; i++)
-                dst[i] = i < n ? bytes[i] : (byte)0;
         }
 
         private static string Normalize(string dir)
@@ -50,8 +41,8 @@ namespace HVBackup
             XElement san = XDocument.Load(SanFile).Root;
             fixed (byte* wwn = adapter.node_wwn, name = adapter.adapter_name)
             {
-                CopyText(wwn, 256, (string)san.Attribute("wwn"));
-                CopyText(name, 256, (string)san.Attribute("adapter"));
+                CommonUtil2.strtobytes((char*)wwn, 256, (string)san.Attribute("wwn"));
+                CommonUtil2.strtobytes((char*)name, 256, (string)san.Attribute("adapter"));
             }
             return (int)FcActionErrorCode.FC_ACTION_OK;
         }
@@ -79,8 +70,8 @@ namespace HVBackup
                 doc.Save(SanFile);
                 fixed (byte* real = mount_ret.real_mount_dir, device = mount_ret.device_name)
                 {
-                    CopyText(real, 256, mount_dir);
-                    CopyText(device, 256, target + ":" + lun);
+                    CommonUtil2.strtobytes((char*)real, 256, mount_dir);
+                    CommonUtil2.strtobytes((char*)device, 256, target + ":" + lun);
                 }
                 return (int)FcActionErrorCode.FC_ACTION_OK;
             }
