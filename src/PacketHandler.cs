@@ -1693,7 +1693,7 @@ namespace HyperVBackup
             //调用HVBackup的接口
             string itd = "";
             string target_name = CommonUtil2.BytesToString(info.target_name, 128);
-            string backup_dir_subfix = CommonUtil2.BytesToString(info.relative_mount_dir, 128);
+            string backup_dir_subfix = CommonUtil2.BytesToString(info.relative_mount_dir, 512);
             int  lunnumber=info.mount_lun_number;
             
             string mount_dir = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Hyper-V-Backup\\HVBackup\\mount_lanfree\\" + backup_dir_subfix;
@@ -1733,7 +1733,7 @@ namespace HyperVBackup
             //调用HVBackup的接口
             string itd = "";
             string target_name = CommonUtil2.BytesToString(info.target_name, 128);
-            string backup_dir_subfix = CommonUtil2.BytesToString(info.relative_mount_dir, 128);
+            string backup_dir_subfix = CommonUtil2.BytesToString(info.relative_mount_dir, 512);
             int  lunnumber=info.mount_lun_number;
             bool need_format=false;
             HVBackup.MountRet mount_result = default(HVBackup.MountRet);
@@ -1784,7 +1784,7 @@ namespace HyperVBackup
             //调用HVBackup的接口
             string itd = "";
             string target_name = CommonUtil2.BytesToString(info.target_name, 128);
-            string backup_dir_subfix = CommonUtil2.BytesToString(info.relative_mount_dir, 128);
+            string backup_dir_subfix = CommonUtil2.BytesToString(info.relative_mount_dir, 512);
             int lunnumber = info.mount_lun_number;
             backup_dir_subfix = backup_dir_subfix.Replace('/', '\\');
             string[] sArray = backup_dir_subfix.Split(new char[]{'\\'});
@@ -1810,7 +1810,7 @@ namespace HyperVBackup
             }
 
             FsAckPacket stAckPact = new FsAckPacket();
-            stAckPact.ctrl_code = (int)FsCtrlCode.FS_CTRL_MOUNT_FC_LUN;
+            stAckPact.ctrl_code = (int)FsCtrlCode.FS_CTRL_CHECK_FC_LUN_IS_MOUNTED;
             stAckPact.ack_code = errcode;
             FsVmMountLunInfoResponse mountinfo_response = new FsVmMountLunInfoResponse();
             mountinfo_response.ret_error_code = ret;

@@ -640,7 +640,9 @@ namespace HyperVBackup
         public void DeleteStorageDirForce()
         {
             //把目录强制删除，2003基础环境有.TMP文件被占用，导致无法删除，所以重试删除
-            string vm_store_path = getStoragePath();
+            // In mount mode the restore folder is the backup point itself; only the store folder
+            // made for the new VM goes.
+            string vm_store_path = Convert.ToInt32(FsRecoverMode.HYPERV_RM_MNT) != m_mode ? getStoragePath() : m_storeDir;
             try
             {
                 // Recursive delete can fail with IOException on files still in use. The manual

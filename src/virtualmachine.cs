@@ -371,6 +371,18 @@ namespace HyperVBackup
                         if (read_buffer_read_length == 0)
                         {
                             HVBLog.WriteLine(string.Format("read file{0} to write file{1} is done", enum_disk, enum_write_disk));
+                            // A size that is a multiple of 2 MB, or 0, gives no short read, so
+                            // the stream is ended here.
+                            if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP)
+                            {
+                                int flush_code = (int)FsCompressCode.FS_COMPRESS_MORE_DATA;
+                                while (flush_code == (int)FsCompressCode.FS_COMPRESS_MORE_DATA)
+                                {
+                                    ulong flush_length = compress.ClrDsCompressData(read_buffer, 0, write_buffer, (ulong)write_buffer_size, ref flush_code, (int)FsCompressAction.LZOP_FLUSH);
+                                    WriteStream.Write(write_buffer, 0, (int)flush_length);
+                                }
+                                ret = flush_code != (int)FsCompressCode.FS_COMPRESS_FLUSED;
+                            }
                             break;
                         }
 
@@ -381,9 +393,7 @@ namespace HyperVBackup
                         {
                             FsCompressAction actin = FsCompressAction.LZOP_RUN;
                             // A short read is taken as the last block of the file, so the
-                            // compressor is told to flush. If the file size is an exact multiple
-                            // of 2 MB, no flush is issued before the zero-length read ends the
-                            // loop.
+                            // compressor is told to flush.
                             if (read_buffer_read_length != read_buffer_size)
                             {
                                 actin = FsCompressAction.LZOP_FLUSH;
@@ -1121,6 +1131,7 @@ namespace HyperVBackup
                             disk.size = fi.Length;
                             disk.max_internal_size = maxIntSize;
                             disk.controller_type = controllerType;
+                            disk.address = int.Parse((string)vmContrl["Address"]);
 
                             disksInfo.Add(disk);
 

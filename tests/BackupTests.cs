@@ -19,7 +19,7 @@ namespace HVBackup.Tests
         private readonly string m_dir = Agent.NewDir(Path.GetTempPath());
 
         /// <summary>
-        /// web01 with a 3 MB disk on IDE and a small one, whose name has a space, on SCSI.
+        /// web01 with a 3 MB disk on IDE and a small one, whose name has a space, at SCSI address 1.
         /// </summary>
         private void SetHost(long bigDisk = 3 * 1024 * 1024 + 123)
         {
@@ -36,7 +36,7 @@ namespace HVBackup.Tests
             }
             File.WriteAllBytes(m_dir + "data disk.vhd", Enumerable.Range(0, 100000).Select(i => (byte)(i * 31)).ToArray());
             Agent.SetHost("<switch id=\"SW1\" name=\"External\"/><vm id=\"" + VmId + "\" name=\"web01\" state=\"2\" memory=\"1024\" cpus=\"2\">"
-                + "<disk controller=\"5\" address=\"0\" path=\"" + m_dir + "d1.vhd\"/><disk controller=\"6\" address=\"0\" path=\"" + m_dir + "data disk.vhd\"/>"
+                + "<disk controller=\"5\" address=\"0\" path=\"" + m_dir + "d1.vhd\"/><disk controller=\"6\" address=\"1\" path=\"" + m_dir + "data disk.vhd\"/>"
                 + "<nic mac=\"00155D000001\" static=\"true\" name=\"Network Adapter\" switch=\"SW1\"/></vm>");
         }
 
@@ -73,6 +73,7 @@ namespace HVBackup.Tests
                 Assert.Equal(File.ReadAllBytes(Agent.Dir + VmId + "_vmconfig.xml"), streamed);
                 string config = System.Text.Encoding.UTF8.GetString(streamed);
                 Assert.Contains("<mem_size>1024</mem_size>", config);
+                Assert.Contains("controller_type=\"6\" address=\"1\">", config);
                 Assert.Contains("mac=\"00155D000001\" staticmac=\"True\" elementname=\"Network Adapter\" connection=\"SW1\"", config);
 
                 client.Send(FsCtrlCode.FS_CTRL_GET_DATA, AgentClient.Data(task, FsDataOperation.FS_READ_DATA, "data_disk.vhd", 1000));
@@ -160,7 +161,8 @@ namespace HVBackup.Tests
         public void LanFreeBackupWritesDisksAndConfigToTheMountFolder(int compressMode)
         {
             FsCompressMode compress = (FsCompressMode)compressMode;
-            SetHost();
+            // A multiple of the 2 MB read size, so the lzop stream ends on a zero-length read.
+            SetHost(4 * 1024 * 1024);
             string task = Guid.NewGuid().ToString();
             string point = "lf" + task.Substring(0, 8);
             using (AgentClient client = new AgentClient())

@@ -32,9 +32,11 @@ namespace HVBackup.Tests
         [Fact]
         public void FcTargetMountCheckAndUnmount()
         {
+            // Longer than 128 bytes, so the whole 512-byte folder field is read.
+            string point = m_point + new string('x', 150);
             File.WriteAllText(Agent.Dir + "FcSan.xml", "<san wwn=\"20:00:00:25:b5:aa:00:01\" adapter=\"QLE2562\"><target name=\"T1\"><lun number=\"3\"/><lun number=\"4\"/></target></san>");
-            Directory.CreateDirectory(Agent.MountBase + m_point);
-            File.WriteAllText(Agent.MountBase + m_point + "/old.vhd", "old");
+            Directory.CreateDirectory(Agent.MountBase + point);
+            File.WriteAllText(Agent.MountBase + point + "/old.vhd", "old");
             using (AgentClient client = new AgentClient())
             {
                 byte[] reply = client.Call(FsCtrlCode.FS_CTRL_GET_available_AGENT_FC_TARGET, null);
@@ -42,17 +44,19 @@ namespace HVBackup.Tests
                 Assert.Equal("20:00:00:25:b5:aa:00:01", AgentClient.Text(adapter.target_name, 128));
                 Assert.Equal("QLE2562", AgentClient.Text(adapter.adapter_name, 128));
 
-                Assert.Equal(FsAckCode.FS_ACK_OK, Ack(client, FsCtrlCode.FS_CTRL_MOUNT_FC_LUN, Lun(m_point, 3, 1)).ack_code);
-                Assert.False(File.Exists(Agent.MountBase + m_point + "/old.vhd"));
-                Assert.Equal(FsAckCode.FS_ACK_OK, Ack(client, FsCtrlCode.FS_CTRL_CHECK_FC_LUN_IS_MOUNTED, Lun(m_point + "\\vm1", 3)).ack_code);
-                Assert.Equal(FsAckCode.FS_ACK_ERR, Ack(client, FsCtrlCode.FS_CTRL_CHECK_FC_LUN_IS_MOUNTED, Lun(m_point, 4)).ack_code);
-                Assert.Equal(FsAckCode.FS_ACK_ERR, Ack(client, FsCtrlCode.FS_CTRL_MOUNT_FC_LUN, Lun(m_point, 9)).ack_code);
+                Assert.Equal(FsAckCode.FS_ACK_OK, Ack(client, FsCtrlCode.FS_CTRL_MOUNT_FC_LUN, Lun(point, 3, 1)).ack_code);
+                Assert.False(File.Exists(Agent.MountBase + point + "/old.vhd"));
+                FsAckPacket check = Ack(client, FsCtrlCode.FS_CTRL_CHECK_FC_LUN_IS_MOUNTED, Lun(point + "\\vm1", 3));
+                Assert.Equal((int)FsCtrlCode.FS_CTRL_CHECK_FC_LUN_IS_MOUNTED, check.ctrl_code);
+                Assert.Equal(FsAckCode.FS_ACK_OK, check.ack_code);
+                Assert.Equal(FsAckCode.FS_ACK_ERR, Ack(client, FsCtrlCode.FS_CTRL_CHECK_FC_LUN_IS_MOUNTED, Lun(point, 4)).ack_code);
+                Assert.Equal(FsAckCode.FS_ACK_ERR, Ack(client, FsCtrlCode.FS_CTRL_MOUNT_FC_LUN, Lun(point, 9)).ack_code);
 
-                Assert.Equal(FsAckCode.FS_ACK_OK, Ack(client, FsCtrlCode.FS_CTRL_UMOUNT_FC_LUN, Lun(m_point, 3)).ack_code);
-                Assert.Equal(FsAckCode.FS_ACK_ERR, Ack(client, FsCtrlCode.FS_CTRL_CHECK_FC_LUN_IS_MOUNTED, Lun(m_point, 3)).ack_code);
-                Assert.Equal(FsAckCode.FS_ACK_ERR, Ack(client, FsCtrlCode.FS_CTRL_UMOUNT_FC_LUN, Lun(m_point, 3)).ack_code);
+                Assert.Equal(FsAckCode.FS_ACK_OK, Ack(client, FsCtrlCode.FS_CTRL_UMOUNT_FC_LUN, Lun(point, 3)).ack_code);
+                Assert.Equal(FsAckCode.FS_ACK_ERR, Ack(client, FsCtrlCode.FS_CTRL_CHECK_FC_LUN_IS_MOUNTED, Lun(point, 3)).ack_code);
+                Assert.Equal(FsAckCode.FS_ACK_ERR, Ack(client, FsCtrlCode.FS_CTRL_UMOUNT_FC_LUN, Lun(point, 3)).ack_code);
             }
-            Directory.Delete(Agent.MountBase + m_point, true);
+            Directory.Delete(Agent.MountBase + point, true);
         }
 
         [Fact]

@@ -201,5 +201,27 @@ namespace HVBackup.Tests
             }
             Directory.Delete(m_dir, true);
         }
+
+        [Fact]
+        public void FailedMountRestoreKeepsThePointAndDropsTheStoreFolder()
+        {
+            SetHost();
+            File.WriteAllText(m_dir + "vmconfig.xml", Config(false));
+            File.WriteAllBytes(m_dir + "d1.vhd", Base);
+
+            string task = Guid.NewGuid().ToString();
+            using (AgentClient client = new AgentClient())
+            {
+                string uuid = Recover(client, task, FsRecoverMode.HYPERV_RM_MNT, m_dir, AgentClient.Vm(OrgId, "unmounted"));
+                Func<bool> stored = () => DriveInfo.GetDrives().Any(drive => Directory.Exists(drive.Name + "Hyper_V/" + uuid));
+                Assert.True(stored());
+                Assert.Equal(FsTaskStatus.FS_TS_ERROR, StartAndWait(client, task, 2));
+
+                Assert.Equal(Base, File.ReadAllBytes(m_dir + "d1.vhd"));
+                Assert.True(File.Exists(m_dir + "vmconfig.xml"));
+                Assert.False(stored());
+            }
+            Directory.Delete(m_dir, true);
+        }
     }
 }
