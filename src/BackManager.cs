@@ -9,21 +9,12 @@ namespace HyperVBackup
     /// </summary>
     class BackManager
     {
-        public BackManager(Guid taskGuid)
-        {
-            m_task = new List<VMBackup>();
-            m_taskGuid = taskGuid;
-            m_bCanceled = false;
-        }
-
         public static BackManager CreateInstance(Guid taskGuid)
         {
-            BackManager manager = new BackManager(taskGuid);
-            return manager;
+            return new BackManager();
         }
 
-        Guid m_taskGuid;
-        List<VMBackup> m_task = null;
+        List<VMBackup> m_task = new List<VMBackup>();
         bool m_bCanceled;
 
         /// <summary>
