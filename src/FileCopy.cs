@@ -169,6 +169,7 @@ namespace HyperVBackup
                     HttpWebResponse res = ex.Response as HttpWebResponse;
                     if (res.StatusCode != HttpStatusCode.NotFound)
                         isExist = true;
+                    res.Close();
                 }
                 catch
                 {
@@ -205,6 +206,7 @@ namespace HyperVBackup
                 if (easy.GetInfo(CURLINFO.CURLINFO_CONTENT_LENGTH_DOWNLOAD, ref sourceLength) == CURLcode.CURLE_OK)
                 {
                     easy.GetInfo(CURLINFO.CURLINFO_RESPONSE_CODE, ref retcode);
+                    easy.Cleanup();
                     if (retcode == 404)
                     {
                         return 0;
@@ -213,6 +215,7 @@ namespace HyperVBackup
                         return (long)sourceLength;
                 }
             }
+            easy.Cleanup();
             return -1;
         }
 
@@ -257,6 +260,7 @@ namespace HyperVBackup
 
                 Easy.ProgressFunction progressData = new Easy.ProgressFunction(UploadProgressCallback);
                 easy.SetOpt(CURLoption.CURLOPT_PROGRESSFUNCTION, progressData);
+                easy.SetOpt(CURLoption.CURLOPT_NOPROGRESS, false);
 
                 easy.SetOpt(CURLoption.CURLOPT_URL, address);
                 easy.SetOpt(CURLoption.CURLOPT_POST, true);
@@ -392,12 +396,12 @@ namespace HyperVBackup
 
         /// <summary>
         /// Resumable download. The local file is opened in append mode and its current length
-        /// becomes the range start, so a partial file continues where it stopped. Exceptions are
-        /// logged and the loop retries.
+        /// becomes the range start, so a partial file continues where it stopped. An exception is
+        /// logged and fails the download.
         /// </summary>
         public bool DownloadFile(string address, string saveNamePath)
         {
-            long sourceLength = -1;
+            long sourceLength = 0;
             bool ret = false;
             m_url = address;
             while (true)
@@ -417,6 +421,7 @@ namespace HyperVBackup
 
                     Easy.ProgressFunction progressData = new Easy.ProgressFunction(DownloadProgressCallback);
                     easy.SetOpt(CURLoption.CURLOPT_PROGRESSFUNCTION, progressData);
+                    easy.SetOpt(CURLoption.CURLOPT_NOPROGRESS, false);
 
                     // Removes the previous attempt's offset before recounting the local length, so
                     // bytes already on disk are counted once.
@@ -424,9 +429,13 @@ namespace HyperVBackup
                     sourceLength = GetLocalFileSize(saveNamePath);
                     
                     // An open-ended range, for example "300-", asks the server for byte 300 to the
-                    // end.
+                    // end. Given as the resume offset too, a file already whole (416) ends the
+                    // transfer with nothing written, and a server that ignores the range fails it,
+                    // as an HTTP error does, instead of adding its body to the file.
                     string startpoint = sourceLength.ToString() + "-";
                     easy.SetOpt(CURLoption.CURLOPT_RANGE, startpoint);
+                    easy.SetOpt(CURLoption.CURLOPT_RESUME_FROM_LARGE, sourceLength);
+                    easy.SetOpt(CURLoption.CURLOPT_FAILONERROR, true);
                     m_llCopyedFiles += sourceLength;
 
                     CURLcode retcode = easy.Perform(); //performs or start.
@@ -471,6 +480,7 @@ namespace HyperVBackup
                 catch (Exception ex)
                 {
                     HVBLog.WriteLine(ex.ToString());
+                    return ret;
                 }
             }
         }

@@ -30,8 +30,19 @@ namespace HyperVBackup
             header += DateTime.Now.ToString() + "] ";
             error = header + error;
             s_LogWriteEvent.WaitOne();
-            Console.WriteLine(Write(error, null));
-            s_LogWriteEvent.Set();
+            try
+            {
+                Console.WriteLine(Write(error, null));
+            }
+            catch (Exception)
+            {
+                // The daily file could not be appended to; the line still goes to the console.
+                Console.WriteLine(error);
+            }
+            finally
+            {
+                s_LogWriteEvent.Set();
+            }
         }
 
         // This method writes the given exception info to the log file

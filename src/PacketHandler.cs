@@ -34,9 +34,9 @@ namespace HyperVBackup
 
         private PacketHandler()
         {
-            m_Tasks = new Dictionary<Guid, BackManager>();
+            m_Tasks = new System.Collections.Concurrent.ConcurrentDictionary<Guid, BackManager>();
 
-            m_RevTasks = new Dictionary<Guid, RecoverManager>();
+            m_RevTasks = new System.Collections.Concurrent.ConcurrentDictionary<Guid, RecoverManager>();
         }
 
         public static PacketHandler GetInsance()
@@ -77,7 +77,7 @@ namespace HyperVBackup
                             {
                                 //匹配现在支配的所有磁盘，选择匹配长度最长的磁盘作为返回值
                                 int tmplen = volumepath.Length;
-                                if (pathlen == 0 || tmplen > pathlen && drive["FreeSpace"] != null)
+                                if ((pathlen == 0 || tmplen > pathlen) && drive["FreeSpace"] != null)
                                 {
                                     frees = UInt64.Parse(drive["FreeSpace"].ToString());
                                     pathlen = tmplen;
@@ -215,7 +215,17 @@ namespace HyperVBackup
                 {
                     //handle packet
                     HVBLog.WriteLine(String.Format("+++++++++++++handle packet is begin"));
-                    byte[] bOutput = PacketHandler.GetInsance().PacketCtrl(byteData, networkStream);
+                    byte[] bOutput;
+                    try
+                    {
+                        bOutput = PacketHandler.GetInsance().PacketCtrl(byteData, networkStream);
+                    }
+                    catch (Exception e)
+                    {
+                        HVBLog.WriteLine(e.ToString());
+                        HVBLog.WriteLine("Exit HandleSession ...");
+                        break;
+                    }
                     HVBLog.WriteLine(String.Format("+++++++++++++handle packet is done"));
 
 
@@ -272,6 +282,11 @@ namespace HyperVBackup
 
                         FsControlPacket PacketCtrl = (FsControlPacket)ByteConvertHelper.Bytes2Object(FsCtrlPack, typeof(FsControlPacket));
                         HVBLog.WriteLine(String.Format("control code is{0}", PacketCtrl.ctrl_code));
+                        if (PacketCtrl.ctrl_code != FsCtrlCode.FS_CTRL_HOST_AUTHENCATION && m_strUaerName == null)
+                        {
+                            HVBLog.WriteLine(String.Format("not authenticated, control code " + (int)PacketCtrl.ctrl_code));
+                            return OnRetrunErrorMsgACK(PacketCtrl.ctrl_code, FsAckCode.FS_ACK_AUTH_FAILED);
+                        }
                         switch (PacketCtrl.ctrl_code)
                         {
                             case FsCtrlCode.FS_CTRL_SCAN_VMS:
@@ -648,7 +663,7 @@ namespace HyperVBackup
             return response;
         }
 
-        private static PacketHandler m_instance = null;
+        private static PacketHandler m_instance = new PacketHandler();
 
        
         private unsafe byte[] OnSetAuthentication(byte[] passwd)
@@ -2158,6 +2173,7 @@ namespace HyperVBackup
                                 if (!hypervVm.InitServie())
                                 {
                                     HVBLog.WriteLine(String.Format("init virtualMachine entry{0} failed", vm_uuid));
+                                    stVMTaskInfo.error_code = (int)FsAckErrCodeEx.FS_ACK_SCAN_VM_ERROR;
                                     bok = false;
                                     break;
                                 }
@@ -2253,6 +2269,7 @@ namespace HyperVBackup
             int BUFFER_SIZE_VHD = 2 * 1024 * 1024; //2M
             if (bok)
             {
+                bool responded = false;
                 try
                 {
                     FileStream filestream = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -2261,6 +2278,7 @@ namespace HyperVBackup
                     stVMTaskInfo.retlen = (ulong)prev_run;
 
                     ReturnResponse(networkStream, stVMTaskInfo);
+                    responded = true;
                     networkStream.WriteTimeout =  60 * 1000;
                     //populate the buffer
                     int readcount = 0;
@@ -2285,7 +2303,11 @@ namespace HyperVBackup
                 catch (Exception ex)
                 {
                     HVBLog.WriteLine(String.Format("read local file failed.ex:{0}", ex.Message));
-
+                    if (!responded)
+                    {
+                        stVMTaskInfo.error_code = (int)FsAckErrCodeEx.FS_ACK_NO_VHD_ERROR;
+                        ReturnResponse(networkStream, stVMTaskInfo);
+                    }
 
                 }
             }
@@ -2379,7 +2401,16 @@ namespace HyperVBackup
                     else
                     {
                         //写入本地恢复文件
-                        local_filestream.Write(byteData, 0, local_data_len);
+                        try
+                        {
+                            local_filestream.Write(byteData, 0, local_data_len);
+                        }
+                        catch (System.Exception e)
+                        {
+                            HVBLog.WriteLine(String.Format("write local file failed.ex:" + e.Message));
+                            ret_res = false;
+                            break;
+                        }
                         recv_len += Convert.ToInt64(local_data_len);
                     }
                 }
@@ -2640,8 +2671,9 @@ namespace HyperVBackup
                 if (!hypervVm.InitServie())
                 {
                     HVBLog.WriteLine(String.Format("init virtualMachine entry{0} failed", VMUUIDStr));
+                    ret_result = false;
                 }
-                if (mode == (int)FsOperationType.OP_TYPE_DEL_SNAPSHOT_BY_LABEL)
+                else if (mode == (int)FsOperationType.OP_TYPE_DEL_SNAPSHOT_BY_LABEL)
                 {
                     hypervVm.DelSnapshot(usersnaplabel);
                     HVBLog.WriteLine(String.Format("OnDelBackupPoint delete snapshot:{0} vm:{1}", usersnaplabel, VMUUIDStr));

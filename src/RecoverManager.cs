@@ -87,15 +87,16 @@ namespace HyperVBackup
         {
             // While no restore is running (not started, finished, failed or canceled), the last
             // computed value is returned. Example: sizes 10 and 20, index 1 with 5 done gives 10 +
-            // 5 = 15.
-            if (m_iIndex != -1)
+            // 5 = 15. The worker may reset the index meanwhile, so it is read once.
+            int index = m_iIndex;
+            if (index != -1)
             {
                 m_llCompletedSize = 0;
-                for (int i = 0; i < m_iIndex; i++)
+                for (int i = 0; i < index; i++)
                 {
                     m_llCompletedSize += m_task[i].GetTotalSize();
                 }
-                m_llCompletedSize += m_task[m_iIndex].GetCompletedSize();
+                m_llCompletedSize += m_task[index].GetCompletedSize();
             }
             return m_llCompletedSize;
         }
@@ -116,9 +117,10 @@ namespace HyperVBackup
                 case FsTaskStatus.FS_TS_CANCELED:
                     // Only the running restore is cancelled; the loop in RealStartRecovery stops
                     // before the next one.
-                    if (m_iIndex != -1)
+                    int index = m_iIndex;
+                    if (index != -1)
                     {
-                        m_task[m_iIndex].Cancel();
+                        m_task[index].Cancel();
                         m_iIndex = -1;
                     }
                     m_bCanceled = true;

@@ -34,6 +34,11 @@ namespace HyperVBackup
                     try
                     {
                         ret.retData = power_shell.Invoke();
+                        // A cmdlet's non-terminating errors do not throw; they are only recorded.
+                        if (power_shell.HadErrors)
+                        {
+                            ret.error_code = FsSCVMMErrorCode.Fs_CMDLET_INVOCATION;
+                        }
                     }
                     catch (InvalidOperationException)
                     {

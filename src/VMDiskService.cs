@@ -17,25 +17,29 @@ namespace HyperVBackup {
             inParams["Path"] = path;
             ManagementBaseObject outParams = imageMgtSvc.InvokeMethod("GetVirtualHardDiskSettingData", inParams, null);
             // A return value of 4096 means the call started a job; the job's result decides
-            // success. Any other nonzero code still falls through and returns true.
+            // success. Any other nonzero code is a failure.
+            bool ret = true;
             if ((uint)outParams["ReturnValue"] == 4096) {
                 if (Utility.JobCompleted(outParams, scope)) {
                     System.Console.WriteLine("GetVirtualHardDiskSettingData was successful.");
                 }
                 else {
                     System.Console.WriteLine("GetVirtualHardDiskSettingData was not successful.");
-                    // This early return skips the Dispose calls below.
-                    return false;
+                    ret = false;
                 }
             }
             else if ((uint)outParams["ReturnValue"] == 0) {
                 string disk_settingdata_xml_str = outParams["SettingData"].ToString();
                 HVBLog.WriteLine(String.Format("GetVirtualHardDiskSettingData ret. ReturnValue:{0}", disk_settingdata_xml_str));
             }
+            else {
+                HVBLog.WriteLine(String.Format("GetVirtualHardDiskSettingData failed. ReturnValue:{0}", (uint)outParams["ReturnValue"]));
+                ret = false;
+            }
             outParams.Dispose();
             inParams.Dispose();
             imageMgtSvc.Dispose();
-            return true;
+            return ret;
         }
 
         //Msvm_ImageManagementService---->GetVirtualHardDiskInfo

@@ -179,10 +179,19 @@ namespace HyperVBackup
         public bool CopyFileProcess(string SrcFile,string DstFile,bool is_compressed)
         {
             bool ret = true;
-            // The destination is opened in Append mode, so a target that already exists is
-            // extended rather than overwritten.
+            // A target that already exists, left by an earlier run, is overwritten.
             FileStream readFile = new FileStream(SrcFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            FileStream writeFile = new FileStream(DstFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+            FileStream writeFile;
+            try
+            {
+                writeFile = new FileStream(DstFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+            }
+            catch (Exception TheException)
+            {
+                HVBLog.WriteLine(String.Format("open disk failed.ex:{0}", TheException.Message));
+                readFile.Close();
+                return false;
+            }
             FileInfo srcFileInfo = new FileInfo(SrcFile);
             
             long llFileSize = srcFileInfo.Length;
@@ -723,8 +732,8 @@ namespace HyperVBackup
             inParams["SourcePath"] = ChildPath;
             inParams["DestinationPath"] = ParentPath;
             ManagementBaseObject outParams = imageService.InvokeMethod("MergeVirtualHardDisk", inParams, null);
-            // Only an asynchronous Started result is treated as success once the job finishes; an
-            // immediate Completed return counts as failure.
+            // An asynchronous Started result is a success once the job finishes; an immediate
+            // Completed return is one at once.
             if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
             {
                 if (CommonUtil.Utility.JobCompleted(outParams, SystemService.GetInstance().GetManagementScope()))
@@ -736,6 +745,11 @@ namespace HyperVBackup
                 {
                     HVBLog.WriteLine(String.Format("MergeVirtualHardDisk[{0}][{1}] failed.", ChildPath, ParentPath));
                 }
+            }
+            else if ((uint)outParams["ReturnValue"] == ReturnCode.Completed)
+            {
+                HVBLog.WriteLine(String.Format("MergeVirtualHardDisk[{0}][{1}] succeeded.", ChildPath, ParentPath));
+                bRet = true;
             }
             outParams.Dispose();
             inParams.Dispose();

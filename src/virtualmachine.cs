@@ -286,13 +286,11 @@ namespace HyperVBackup
         public static bool CheckSnapshotMergeFinish()
         {
             string culture = System.Threading.Thread.CurrentThread.CurrentCulture.Name;
-            // The comparison is exact and case sensitive, so a culture name such as "zh-TW" does
-            // not match "Zh-TW" and falls through to the English query.
             if ("zh-CN" == culture)
             {
                 return CheckSnapshotMergeFinishCN();
             }
-            else if ("Zh-TW" == culture)
+            else if ("zh-TW" == culture)
             {
                 return true;
             }
@@ -345,7 +343,18 @@ namespace HyperVBackup
 
                 FileStream ReadStream = new FileStream(enum_disk, FileMode.Open, FileAccess.Read, System.IO.FileShare.ReadWrite);
                 // Append mode adds to an existing file of the same name instead of replacing it.
-                FileStream WriteStream = new FileStream(enum_write_disk, FileMode.Append, FileAccess.Write, System.IO.FileShare.ReadWrite);
+                FileStream WriteStream;
+                try
+                {
+                    WriteStream = new FileStream(enum_write_disk, FileMode.Append, FileAccess.Write, System.IO.FileShare.ReadWrite);
+                }
+                catch (Exception ex)
+                {
+                    HVBLog.WriteLine(string.Format("open lan free disk failed.ex:{0}", ex.Message));
+                    ReadStream.Close();
+                    ret = false;
+                    break;
+                }
 
                 FileInfo fi = new FileInfo(enum_disk);
                 long enum_file_length = fi.Length;
@@ -730,11 +739,12 @@ namespace HyperVBackup
         {
             m_status = FsTaskStatus.FS_TS_SNAPSHOT;
 
-            // A failed init is only logged; execution continues, and later calls that use m_vm or
-            // the service object will throw.
+            // A machine that is no longer found ends the backup before any snapshot is taken.
             if (!InitServie())
             {
                 HVBLog.WriteLine(string.Format("init entry failed"));
+                m_status = FsTaskStatus.FS_TS_ERROR;
+                return FsAckCode.FS_ACK_VM_NOT_FOUND;
             }
 
             // A positive link length marks a differential backup, which needs the earlier snapshot
@@ -1100,8 +1110,8 @@ namespace HyperVBackup
                             string lastDisk;
                             long maxIntSize,blockSize;
                             // When no parent is returned the current path is treated as the end of
-                            // the chain. It is still recorded unless earlier disks were already
-                            // collected, in which case the loop stops without adding it again.
+                            // the chain. It is still recorded unless earlier disks of this chain were
+                            // already collected, in which case the loop stops without adding it again.
                             if (!VMDiskService.GetHardDiskParent(m_scope, diskPath, out lastDisk, out maxIntSize, out blockSize))
                             {
                                 lastDisk = diskPath;
@@ -1117,7 +1127,7 @@ namespace HyperVBackup
                                 // 小，所以直接退出，如果当前磁盘链中仅包含当
                                 // 前磁盘，则我们需要尝试从此处获得当前磁盘的
                                 // 大小
-                                if (disksInfo.Count > 0)
+                                if (!tail)
                                 {
                                     break;
                                 }
@@ -1281,7 +1291,7 @@ namespace HyperVBackup
                 }
                 else if ((uint)outParams["ReturnValue"] == 0)
                 {
-                    HVBLog.WriteLine(string.Format(outParams["SnapshotsettingData"].ToString()));
+                    HVBLog.WriteLine(string.Format(inParams["SnapshotSettingData"].ToString()));
                     HVBLog.WriteLine(string.Format("Snapshot was removed successfully."));
                 }
                 else

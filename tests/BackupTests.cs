@@ -83,6 +83,10 @@ namespace HVBackup.Tests
 
                 client.Send(FsCtrlCode.FS_CTRL_GET_DATA, AgentClient.Data(task, FsDataOperation.FS_READ_DATA, "other.vhd"));
                 Assert.Equal((int)FsAckErrCodeEx.FS_ACK_NO_VHD_ERROR, AgentClient.As<FsVmDataProcessInfo>(client.Reply()).error_code);
+
+                Agent.SetHost("");
+                client.Send(FsCtrlCode.FS_CTRL_GET_DATA, AgentClient.Data(task, FsDataOperation.FS_READ_XML));
+                Assert.Equal((int)FsAckErrCodeEx.FS_ACK_SCAN_VM_ERROR, AgentClient.As<FsVmDataProcessInfo>(client.Reply()).error_code);
             }
             Directory.Delete(m_dir, true);
         }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using HyperVBackup;
 using Xunit;
 
@@ -63,9 +64,12 @@ namespace HVBackup.Tests
             }
             else if (context.Request.HttpMethod == "GET")
             {
-                long from = long.Parse(context.Request.Headers["Range"].Substring("bytes=".Length).TrimEnd('-'));
-                context.Response.StatusCode = 206;
-                byte[] rest = File.ReadAllBytes(file).Skip((int)from).ToArray();
+                string range = context.Request.Headers["Range"];
+                long from = range == null ? 0 : long.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
+                context.Response.StatusCode = from >= held ? 416 : range == null ? 200 : 206;
+                if (context.Response.StatusCode == 206)
+                    context.Response.Headers["Content-Range"] = "bytes " + from + "-" + (held - 1) + "/" + held;
+                byte[] rest = from >= held ? System.Text.Encoding.ASCII.GetBytes("Requested Range Not Satisfiable") : File.ReadAllBytes(file).Skip((int)from).ToArray();
                 context.Response.ContentLength64 = rest.Length;
                 context.Response.OutputStream.Write(rest, 0, rest.Length);
             }
@@ -83,8 +87,10 @@ namespace HVBackup.Tests
             File.WriteAllBytes(m_dir + "disk.vhd", m_content);
             File.WriteAllBytes(m_dir + "server/disk.vhd", m_content.Take(1000000).ToArray());
 
-            Assert.True(new FileCopy().UploadFile(m_url + "disk.vhd", m_dir + "disk.vhd", "disk.vhd"));
+            FileCopy copy = new FileCopy();
+            Assert.True(copy.UploadFile(m_url + "disk.vhd", m_dir + "disk.vhd", "disk.vhd"));
             Assert.Equal(m_content, File.ReadAllBytes(m_dir + "server/disk.vhd"));
+            Assert.Equal(m_content.Length, copy.GetCopiedSize());
         }
 
         [Fact]
@@ -94,8 +100,19 @@ namespace HVBackup.Tests
             File.WriteAllBytes(m_dir + "server/disk.vhd", m_content);
             File.WriteAllBytes(m_dir + "disk.vhd", m_content.Take(1000000).ToArray());
 
+            FileCopy copy = new FileCopy();
+            Assert.True(copy.DownloadFile(m_url + "disk.vhd", m_dir + "disk.vhd"));
+            Assert.Equal(m_content, File.ReadAllBytes(m_dir + "disk.vhd"));
+            Assert.Equal(m_content.Length, copy.GetCopiedSize());
+
+            // Resuming a file that is already whole: the server's error page is not appended.
             Assert.True(new FileCopy().DownloadFile(m_url + "disk.vhd", m_dir + "disk.vhd"));
             Assert.Equal(m_content, File.ReadAllBytes(m_dir + "disk.vhd"));
+
+            // A destination that cannot be written fails the download instead of retrying it.
+            Task<bool> missing = Task.Run(() => new FileCopy().DownloadFile(m_url + "disk.vhd", m_dir + "missing/disk.vhd"));
+            Assert.True(missing.Wait(10000));
+            Assert.False(missing.Result);
         }
     }
 }

@@ -14,9 +14,20 @@ namespace HVBackup.Tests
     [Collection("agent")]
     public unsafe class HostTests
     {
-        [Fact]
-        public void AuthenticationIsAccepted()
+        private readonly Agent m_agent;
+
+        public HostTests(Agent agent)
         {
+            m_agent = agent;
+        }
+
+        [Fact]
+        public void CommandsWaitForAnAcceptedAuthentication()
+        {
+            Assert.Equal(FsAckCode.FS_ACK_AUTH_FAILED, m_agent.BeforeAuthentication.ack_code);
+            Assert.Equal((int)FsCtrlCode.FS_CTRL_DELETE_VM, m_agent.BeforeAuthentication.ctrl_code);
+            Assert.Equal(FsAckCode.FS_ACK_OK, m_agent.Authentication.ack_code);
+
             FsHostAuthenticationRequest request = new FsHostAuthenticationRequest();
             AgentClient.Text(request.usrname, 20, "administrator");
             AgentClient.Text(request.password, 20, "secret");

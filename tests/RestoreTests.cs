@@ -127,6 +127,9 @@ namespace HVBackup.Tests
             using (AgentClient client = new AgentClient())
             {
                 string uuid = Recover(client, task, 0, "http://fs/", AgentClient.Vm(OrgId, "broken", m_dir.TrimEnd('/'), "web01/"));
+                // The same task id again makes its handler throw: that session ends, the agent goes on.
+                using (AgentClient again = new AgentClient())
+                    Assert.ThrowsAny<Exception>(() => Recover(again, task, 0, "http://fs/", AgentClient.Vm(OrgId, "broken", m_dir.TrimEnd('/'), "web01/")));
                 Upload(client, task, FsDataOperation.FS_WRITE_XML, "vmconfig.xml", System.Text.Encoding.UTF8.GetBytes(Config(false)));
 
                 Assert.Equal(FsTaskStatus.FS_TS_ERROR, StartAndWait(client, task, 0));
@@ -166,9 +169,12 @@ namespace HVBackup.Tests
             using (AgentClient client = new AgentClient())
             {
                 string uuid = Recover(client, task, FsRecoverMode.HYPERV_RM_LANFREE, "", AgentClient.Vm(OrgId, "lanfree" + compressMode, m_dir.TrimEnd('/'), point + "/web01", compressMode));
+                // A disk left in the restore folder by an earlier run is replaced, not extended.
+                string disks = m_dir + uuid + "/Virtual Hard Disks/";
+                Directory.CreateDirectory(disks);
+                File.WriteAllBytes(disks + "d1.vhd", Diff);
                 Assert.Equal(FsTaskStatus.FS_TS_FINISH, StartAndWait(client, task, 1));
 
-                string disks = m_dir + uuid + "/Virtual Hard Disks/";
                 Assert.Equal(Base, File.ReadAllBytes(disks + "d1.vhd"));
                 Assert.Equal(Data, File.ReadAllBytes(disks + "data disk.vhd"));
                 Assert.Contains("path=\"" + m_dir.TrimEnd('/') + "\\" + uuid + "\\Virtual Hard Disks\\data disk.vhd\"", HostVm("lanfree" + compressMode));

@@ -18,6 +18,24 @@ namespace HVBackup.Tests
         }
 
         [Fact]
+        public void AgentAnswersWhileItsLogCannotBeWritten()
+        {
+            string log = Agent.Dir + "LOG/log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
+            File.Move(log, log + ".saved");
+            Directory.CreateDirectory(log);
+            try
+            {
+                using (AgentClient client = new AgentClient())
+                    Assert.Equal(FsAckCode.FS_ACK_OK, AgentClient.Ack(client.Call(FsCtrlCode.FS_CTRL_CREATE_TASK, new FsVmCreateTaskRequest())).ack_code);
+            }
+            finally
+            {
+                Directory.Delete(log);
+                File.Move(log + ".saved", log);
+            }
+        }
+
+        [Fact]
         public void CreateTaskAnswersNewTaskGuid()
         {
             using (AgentClient client = new AgentClient())

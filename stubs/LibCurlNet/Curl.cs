@@ -25,6 +25,7 @@ namespace SeasideResearch.LibCurlNet
         CURLOPT_VERBOSE = 41,
         CURLOPT_NOPROGRESS = 43,
         CURLOPT_NOBODY = 44,
+        CURLOPT_FAILONERROR = 45,
         CURLOPT_POST = 47,
         CURLOPT_MAXCONNECTS = 71,
         CURLOPT_FILE = 10001,
@@ -34,6 +35,7 @@ namespace SeasideResearch.LibCurlNet
         CURLOPT_WRITEFUNCTION = 20011,
         CURLOPT_READFUNCTION = 20012,
         CURLOPT_PROGRESSFUNCTION = 20056,
+        CURLOPT_RESUME_FROM_LARGE = 30116,
         CURLOPT_POSTFIELDSIZE_LARGE = 30120,
     }
 
@@ -124,7 +126,6 @@ namespace SeasideResearch.LibCurlNet
                     return curl_easy_setopt(m_handle, option, m_nativeWrite);
                 case CURLoption.CURLOPT_PROGRESSFUNCTION:
                     m_progress = (ProgressFunction)value;
-                    curl_easy_setopt(m_handle, CURLoption.CURLOPT_NOPROGRESS, 0L);
                     return curl_easy_setopt(m_handle, option, m_nativeProgress);
                 case CURLoption.CURLOPT_READDATA:
                     m_readData = value;
