@@ -94,7 +94,7 @@ namespace HVBackup.Tests
         }
 
         [Fact]
-        public void DownloadResumesFromTheBytesAlreadyHere()
+        public async Task DownloadResumesFromTheBytesAlreadyHere()
         {
             Directory.CreateDirectory(m_dir + "server");
             File.WriteAllBytes(m_dir + "server/disk.vhd", m_content);
@@ -111,8 +111,8 @@ namespace HVBackup.Tests
 
             // A destination that cannot be written fails the download instead of retrying it.
             Task<bool> missing = Task.Run(() => new FileCopy().DownloadFile(m_url + "disk.vhd", m_dir + "missing/disk.vhd"));
-            Assert.True(missing.Wait(10000));
-            Assert.False(missing.Result);
+            Assert.Same(missing, await Task.WhenAny(missing, Task.Delay(10000)));
+            Assert.False(await missing);
         }
     }
 }
