@@ -140,7 +140,7 @@ namespace HyperVBackup
             public fixed byte task_uuid[40];
             public int task_status;
             public int error_code;
-            public FsProgressInfo taks_progressMyMethod;
+            public FsProgressInfo task_progress;
         }
 
         [StructLayout(LayoutKind.Sequential)]

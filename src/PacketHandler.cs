@@ -1074,7 +1074,7 @@ namespace HyperVBackup
             }
 
             FsVmTaskInfo stVMTaskInfo = new FsVmTaskInfo();
-            FsProgressInfo taks_progress = new FsProgressInfo();
+            FsProgressInfo task_progress = new FsProgressInfo();
 
             if (bManager != null)
             {
@@ -1088,8 +1088,8 @@ namespace HyperVBackup
                 }
                 else
                 {
-                    taks_progress.completed_size = (ulong)bManager.GetCompletedSize();
-                    taks_progress.total_size = (ulong)bManager.GetTotalSize();
+                    task_progress.completed_size = (ulong)bManager.GetCompletedSize();
+                    task_progress.total_size = (ulong)bManager.GetTotalSize();
                     stVMTaskInfo.task_status = (int)bManager.GetStatus();
 
                     string serialnumberstr = bManager.Getserialnumber();
@@ -1101,21 +1101,21 @@ namespace HyperVBackup
                     stVMTaskInfo.error_code = bManager.GetErrorCode();
                     string snashot_create_time = bManager.GetVmSnapshotCreateTime();
 
-                    CommonUtil2.memset(taks_progress.current_disk, 0, 40);
-                    CommonUtil2.strtobytes((char*)taks_progress.current_disk, 40, snashot_create_time);
+                    CommonUtil2.memset(task_progress.current_disk, 0, 40);
+                    CommonUtil2.strtobytes((char*)task_progress.current_disk, 40, snashot_create_time);
 
                     HVBLog.WriteLine(String.Format("snapshot create time:" + snashot_create_time));
                 }
-                stVMTaskInfo.taks_progressMyMethod = taks_progress;
+                stVMTaskInfo.task_progress = task_progress;
             }
             else if (rManager != null)
             {
-                taks_progress.completed_size = (ulong)rManager.GetCompletedSize();
-                taks_progress.total_size = (ulong)rManager.GetTotalSize();
+                task_progress.completed_size = (ulong)rManager.GetCompletedSize();
+                task_progress.total_size = (ulong)rManager.GetTotalSize();
 
                 CommonUtil2.bytecpy_s(stVMTaskInfo.task_uuid, 40, byteGUID);
                 stVMTaskInfo.task_status = (int)rManager.GetStatus();
-                stVMTaskInfo.taks_progressMyMethod = taks_progress;
+                stVMTaskInfo.task_progress = task_progress;
             }
             else
             {
@@ -1898,12 +1898,12 @@ namespace HyperVBackup
                 stTaskInfo.task_status = (int)FsTaskStatus.FS_TS_WAITTING;
                 stTaskInfo.error_code = 0;
 
-                stTaskInfo.taks_progressMyMethod.total_size = (ulong)bServer.GetTotalSize();
-                stTaskInfo.taks_progressMyMethod.completed_size = 0;
+                stTaskInfo.task_progress.total_size = (ulong)bServer.GetTotalSize();
+                stTaskInfo.task_progress.completed_size = 0;
 
-                CommonUtil2.memset(stTaskInfo.taks_progressMyMethod.current_disk, 0, 40);
-                stTaskInfo.taks_progressMyMethod.disk_total_size = (ulong)bServer.GetTotalSize();
-                stTaskInfo.taks_progressMyMethod.disk_completed_size = 0;
+                CommonUtil2.memset(stTaskInfo.task_progress.current_disk, 0, 40);
+                stTaskInfo.task_progress.disk_total_size = (ulong)bServer.GetTotalSize();
+                stTaskInfo.task_progress.disk_completed_size = 0;
 
                 FsAckPacket stAckPact;
                 stAckPact.ack_code = FsAckCode.FS_ACK_OK;
@@ -2812,12 +2812,12 @@ namespace HyperVBackup
             stTaskInfo.task_status = (int)FsTaskStatus.FS_TS_WAITTING;
             stTaskInfo.error_code = 0;
 
-            stTaskInfo.taks_progressMyMethod.total_size = (ulong)rManager.GetTotalSize();
-            stTaskInfo.taks_progressMyMethod.completed_size = 0;
+            stTaskInfo.task_progress.total_size = (ulong)rManager.GetTotalSize();
+            stTaskInfo.task_progress.completed_size = 0;
 
-            CommonUtil2.memset(stTaskInfo.taks_progressMyMethod.current_disk, 0, 40);
-            stTaskInfo.taks_progressMyMethod.disk_total_size = (ulong)rManager.GetTotalSize();
-            stTaskInfo.taks_progressMyMethod.disk_completed_size = 0;
+            CommonUtil2.memset(stTaskInfo.task_progress.current_disk, 0, 40);
+            stTaskInfo.task_progress.disk_total_size = (ulong)rManager.GetTotalSize();
+            stTaskInfo.task_progress.disk_completed_size = 0;
 
 
             FsAckPacket stAckPact;

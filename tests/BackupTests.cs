@@ -59,10 +59,10 @@ namespace HVBackup.Tests
                 Agent.WaitFor(() => client.Progress(task).task_status == (int)FsTaskStatus.FS_TS_FINISH);
 
                 FsVmTaskInfo progress = client.Progress(task);
-                string time = AgentClient.Text(progress.taks_progressMyMethod.current_disk, 40);
+                string time = AgentClient.Text(progress.task_progress.current_disk, 40);
                 Assert.Matches(@"^\d+/\d+/\d{4} - \d+:\d\d:\d\d [AP]M$", time);
                 Assert.Contains("name=\"Full Backup Snapshot - (" + time + ")\"", Agent.Host());
-                Assert.Equal(3 * 1024 * 1024 + 123 + 100000UL, progress.taks_progressMyMethod.total_size);
+                Assert.Equal(3 * 1024 * 1024 + 123 + 100000UL, progress.task_progress.total_size);
                 Assert.True(File.Exists(Agent.Dir + VmId + "_vmconfig.xml"));
 
                 Assert.Equal(new[] { "d1.vhd", "data_disk.vhd", null }, Files(client, task));
@@ -112,7 +112,7 @@ namespace HVBackup.Tests
                 Backup(client, full, 0, AgentClient.Vm(VmId));
                 Agent.WaitFor(() => client.Progress(full).task_status == (int)FsTaskStatus.FS_TS_FINISH);
                 FsVmTaskInfo progress = client.Progress(full);
-                string label = AgentClient.Text(progress.taks_progressMyMethod.current_disk, 40);
+                string label = AgentClient.Text(progress.task_progress.current_disk, 40);
                 Thread.Sleep(1100);
 
                 FsVmInfo vm = AgentClient.Vm(VmId);
@@ -196,14 +196,14 @@ namespace HVBackup.Tests
             using (AgentClient client = new AgentClient())
             {
                 Backup(client, task, 1, AgentClient.Vm(VmId, recoverPath: point + "\\web01\\", compress: (int)FsCompressMode.COMPRESS_WITH_LZOP));
-                Agent.WaitFor(() => client.Progress(task).taks_progressMyMethod.completed_size > 0);
+                Agent.WaitFor(() => client.Progress(task).task_progress.completed_size > 0);
 
                 FsAckPacket ack = AgentClient.Ack(client.Call(FsCtrlCode.FS_CTRL_CANCEL_TASK, AgentClient.Task(task)));
                 Assert.Equal(FsAckCode.FS_ACK_OK, ack.ack_code);
                 Agent.WaitFor(() => !Directory.Exists(Agent.MountBase + point + "/web01"));
                 FsVmTaskInfo progress = client.Progress(task);
                 Assert.Equal((int)FsTaskStatus.FS_TS_CANCELED, progress.task_status);
-                Assert.InRange((long)progress.taks_progressMyMethod.completed_size, 1, (1L << 30) - 1);
+                Assert.InRange((long)progress.task_progress.completed_size, 1, (1L << 30) - 1);
 
                 ack = AgentClient.Ack(client.Call(FsCtrlCode.FS_CTRL_CANCEL_TASK, AgentClient.Task(Guid.NewGuid().ToString())));
                 Assert.Equal(FsAckCode.FS_ACK_TASK_NOT_FOUND, ack.ack_code);
