@@ -71,9 +71,9 @@ namespace HyperVBackup
             return m_llPosition;
         }
         /// <summary>
-        /// Cancle copy
+        /// Cancel copy
         /// </summary>
-        public void Cancle()                            //Cancle Copy
+        public void Cancel()                            //Cancel Copy
         {
             m_bIsCancel = true;
         }

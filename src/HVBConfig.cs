@@ -31,7 +31,7 @@ namespace HyperVBackup
         /// example D:\Hyper_V. Drives that throw while being queried, such as not-ready ones, are
         /// skipped. If no fixed drive qualifies, C:\ is used.
         /// </summary>
-        public string GetResotreDir()
+        public string GetRestoreDir()
         {
             long freeDiskSize = 0;
             string restore_path = @"C:\";
@@ -116,7 +116,7 @@ namespace HyperVBackup
         /// Get Instace
         /// </summary>
         /// <returns>return HVBConfig instace object</returns>
-        public static HVBConfig GetInsance()
+        public static HVBConfig GetInstance()
         {
             if (m_instance == null)
             {

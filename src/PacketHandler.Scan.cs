@@ -47,7 +47,7 @@ namespace HyperVBackup
 
         /// <summary>
         /// One FsDiskInfo (name, free bytes as text) per fixed drive, found as
-        /// HVBConfig.GetResotreDir finds them.
+        /// HVBConfig.GetRestoreDir finds them.
         /// </summary>
         private unsafe byte[] OnGetHostDiskInfoList()
         {

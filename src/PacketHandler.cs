@@ -20,7 +20,7 @@ namespace HyperVBackup
     {
 
 
-        private string m_strUaerName;
+        private string m_strUserName;
         private string m_strPasswd;
         public const int MAX_TRANS_SIZE = 0x32000; //200k
 
@@ -39,7 +39,7 @@ namespace HyperVBackup
             m_RevTasks = new System.Collections.Concurrent.ConcurrentDictionary<Guid, RecoverManager>();
         }
 
-        public static PacketHandler GetInsance()
+        public static PacketHandler GetInstance()
         {
             if (m_instance == null)
             {
@@ -114,7 +114,7 @@ namespace HyperVBackup
             VirtualMachine.GetLunConfig(ref configLunInfo);
 
             Socket tcpServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            tcpServer.Bind(HVBConfig.GetInsance().GetConnectInfo());
+            tcpServer.Bind(HVBConfig.GetInstance().GetConnectInfo());
             tcpServer.Listen(10);
 
             while (true)
@@ -218,7 +218,7 @@ namespace HyperVBackup
                     byte[] bOutput;
                     try
                     {
-                        bOutput = PacketHandler.GetInsance().PacketCtrl(byteData, networkStream);
+                        bOutput = PacketHandler.GetInstance().PacketCtrl(byteData, networkStream);
                     }
                     catch (Exception e)
                     {
@@ -282,10 +282,10 @@ namespace HyperVBackup
 
                         FsControlPacket PacketCtrl = (FsControlPacket)ByteConvertHelper.Bytes2Object(FsCtrlPack, typeof(FsControlPacket));
                         HVBLog.WriteLine(String.Format("control code is{0}", PacketCtrl.ctrl_code));
-                        if (PacketCtrl.ctrl_code != FsCtrlCode.FS_CTRL_HOST_AUTHENCATION && m_strUaerName == null)
+                        if (PacketCtrl.ctrl_code != FsCtrlCode.FS_CTRL_HOST_AUTHENCATION && m_strUserName == null)
                         {
                             HVBLog.WriteLine(String.Format("not authenticated, control code " + (int)PacketCtrl.ctrl_code));
-                            return OnRetrunErrorMsgACK(PacketCtrl.ctrl_code, FsAckCode.FS_ACK_AUTH_FAILED);
+                            return OnReturnErrorMsgACK(PacketCtrl.ctrl_code, FsAckCode.FS_ACK_AUTH_FAILED);
                         }
                         switch (PacketCtrl.ctrl_code)
                         {
@@ -353,7 +353,7 @@ namespace HyperVBackup
                                              PacketDetail.Length - (packet_head_len + Marshal.SizeOf(typeof(FsControlPacket)))
                                              );
 
-                                    return OnDelSnaoshot(StartTask);
+                                    return OnDelSnapshot(StartTask);
                                 }
                                 break;
                             case FsCtrlCode.FS_CTRL_DEL_BACKUPPOINT:
@@ -465,7 +465,7 @@ namespace HyperVBackup
                                              PacketDetail.Length - (packet_head_len + Marshal.SizeOf(typeof(FsControlPacket)))
                                              );
 
-                                    return OnCencel(StartTask);
+                                    return OnCancel(StartTask);
                                 }
                                 break;
 
@@ -492,7 +492,7 @@ namespace HyperVBackup
                             case FsCtrlCode.FS_CTRL_GET_SNAPSHOT_MERGE_STATUS:
                                 {
                                     HVBLog.WriteLine(String.Format("Message Type FS_CTRL_GET_SNAPSHOT_MERGE_STATUS."));
-                                    return OnGetSnaoshotMergeStatus();
+                                    return OnGetSnapshotMergeStatus();
                                 }
                                 break;
                             case FsCtrlCode.FS_CTRL_MOUNT_FC_LUN:
@@ -639,7 +639,7 @@ namespace HyperVBackup
                             default:
                                 {
                                     HVBLog.WriteLine(String.Format("Invalid Message Type " + (int)PacketCtrl.ctrl_code));
-                                    return OnRetrunErrorMsgACK(PacketCtrl.ctrl_code,FsAckCode.FS_ACK_ERR);
+                                    return OnReturnErrorMsgACK(PacketCtrl.ctrl_code,FsAckCode.FS_ACK_ERR);
                                 }
                                 break;
                         }
@@ -683,7 +683,7 @@ namespace HyperVBackup
             {
                 ret = true;
                 /*Save the account and passwd*/
-                m_strUaerName = UserName;
+                m_strUserName = UserName;
                 m_strPasswd = Passwd;
             }
             
@@ -746,7 +746,7 @@ namespace HyperVBackup
                     {
                         if (ip.Address.AddressFamily == AddressFamily.InterNetwork)
                         {
-                            string localIp = HVBConfig.GetInsance().GetLocalIp();
+                            string localIp = HVBConfig.GetInstance().GetLocalIp();
                             if (localIp.CompareTo(ip.Address.ToString()) == 0)
                             {
                                 find_ip = true;
@@ -1099,12 +1099,12 @@ namespace HyperVBackup
                     CommonUtil2.strtobytes((char*)stVMTaskInfo.task_uuid, 40, serialnumberstr);
 
                     stVMTaskInfo.error_code = bManager.GetErrorCode();
-                    string snashot_create_time = bManager.GetVmSnapshotCreateTime();
+                    string snapshot_create_time = bManager.GetVmSnapshotCreateTime();
 
                     CommonUtil2.memset(task_progress.current_disk, 0, 40);
-                    CommonUtil2.strtobytes((char*)task_progress.current_disk, 40, snashot_create_time);
+                    CommonUtil2.strtobytes((char*)task_progress.current_disk, 40, snapshot_create_time);
 
-                    HVBLog.WriteLine(String.Format("snapshot create time:" + snashot_create_time));
+                    HVBLog.WriteLine(String.Format("snapshot create time:" + snapshot_create_time));
                 }
                 stVMTaskInfo.task_progress = task_progress;
             }
@@ -1134,7 +1134,7 @@ namespace HyperVBackup
             return byteAck;
         }
 
-        private unsafe byte[] OnCencel(byte[] byteGUID)
+        private unsafe byte[] OnCancel(byte[] byteGUID)
         {
             FsVmDeleteTaskRequest stgetpack = new FsVmDeleteTaskRequest();
             CommonUtil2.bytecpy_s(stgetpack.task_uuid, 40, byteGUID);
@@ -1445,7 +1445,7 @@ namespace HyperVBackup
 
             ulong disk_total_size = 0;
             VirtualMachine hypervVm = new VirtualMachine(uuid);
-            if (!hypervVm.InitServie())
+            if (!hypervVm.InitService())
             {
                 HVBLog.WriteLine(String.Format("init virtualMachine entry{0} failed", uuid));
                 errcode = FsAckCode.FS_ACK_CREATE_VM_FAILED;
@@ -1867,16 +1867,16 @@ namespace HyperVBackup
                     Guid VMId = CommonUtil2.BytesToGUID(stVMInfo.vm_uuid, 40);
                     if (!VirtualMachine.IsVMExist(VMId.ToString()))
                     {
-                        return OnRetrunErrorMsgACK(FsCtrlCode.FS_CTRL_BACKUP, FsAckCode.FS_ACK_VM_NOT_FOUND);
+                        return OnReturnErrorMsgACK(FsCtrlCode.FS_CTRL_BACKUP, FsAckCode.FS_ACK_VM_NOT_FOUND);
                     }
 
 
                     string backupdir = CommonUtil2.BytesToString(stBackupRequest.upload_url, 256) + CommonUtil2.BytesToString(stVMInfo.backup_storage_path, 256);
-                    string resotredir = CommonUtil2.BytesToString(stVMInfo.recover_path, 256);
+                    string restoredir = CommonUtil2.BytesToString(stVMInfo.recover_path, 256);
                     if (backup_mode == 1)
                     {
                         //直通映射模式下，由于该路径已经挂载到硬盘目录上，不需要重新挂载，直接进入即可
-                        backupdir = resotredir;
+                        backupdir = restoredir;
                     }
 
                     string lanfree_target = CommonUtil2.BytesToString(stVMInfo.target_wwn, 128);
@@ -1886,7 +1886,7 @@ namespace HyperVBackup
                     FsAckCode errcode = bServer.AddBackupTask(VMId.ToString().ToUpper(), backupdir, backup_mode, lunserialnumber, stVMInfo.link_length, lanfree_target, lanfree_lun_number, stVMInfo.compress_mode);
                     if (errcode != FsAckCode.FS_ACK_OK)
                     {
-                        return OnRetrunErrorMsgACK(FsCtrlCode.FS_CTRL_BACKUP, errcode);
+                        return OnReturnErrorMsgACK(FsCtrlCode.FS_CTRL_BACKUP, errcode);
                     }
                 }
 
@@ -1982,7 +1982,7 @@ namespace HyperVBackup
 
         }
 
-        private byte[] OnGetSnaoshotMergeStatus()
+        private byte[] OnGetSnapshotMergeStatus()
         {
 
             FsVmDataProcessInfo stVMTaskInfo = new FsVmDataProcessInfo();
@@ -2170,7 +2170,7 @@ namespace HyperVBackup
                             else
                             {
                                 VirtualMachine hypervVm = new VirtualMachine(vm_uuid);
-                                if (!hypervVm.InitServie())
+                                if (!hypervVm.InitService())
                                 {
                                     HVBLog.WriteLine(String.Format("init virtualMachine entry{0} failed", vm_uuid));
                                     stVMTaskInfo.error_code = (int)FsAckErrCodeEx.FS_ACK_SCAN_VM_ERROR;
@@ -2532,7 +2532,7 @@ namespace HyperVBackup
                 }
 
                 //根据guid删除vm
-                if (!VMManager.GetInsance().DestroyVirtualSystem(VMId.ToString().ToUpper()))
+                if (!VMManager.GetInstance().DestroyVirtualSystem(VMId.ToString().ToUpper()))
                 {
                     errcode = FsAckCode.FS_ACK_DELETE_VM_FAILED;
                     break;
@@ -2632,7 +2632,7 @@ namespace HyperVBackup
             }
         }
 
-        private unsafe byte[] OnDelSnaoshot(byte[] bytesbackupDetail)
+        private unsafe byte[] OnDelSnapshot(byte[] bytesbackupDetail)
         {
             bool ret_result = true;
             FsVmBackupRequest stBackupRequest = (FsVmBackupRequest)ByteConvertHelper.Bytes2Object(bytesbackupDetail, typeof(FsVmBackupRequest));
@@ -2668,7 +2668,7 @@ namespace HyperVBackup
             else
             {
                 VirtualMachine hypervVm = new VirtualMachine(VMUUIDStr);
-                if (!hypervVm.InitServie())
+                if (!hypervVm.InitService())
                 {
                     HVBLog.WriteLine(String.Format("init virtualMachine entry{0} failed", VMUUIDStr));
                     ret_result = false;
@@ -2798,7 +2798,7 @@ namespace HyperVBackup
                 else
                 {
                     restore_dir = download_url;
-                    temp_dir = HVBConfig.GetInsance().GetResotreDir();
+                    temp_dir = HVBConfig.GetInstance().GetRestoreDir();
                 }
 
                 /*5.根据下发的信息，初始化并配置每一个恢复的子任务信息*/
@@ -2835,7 +2835,7 @@ namespace HyperVBackup
             return byteAck;
         }
 		
-		private byte[] OnRetrunErrorMsgACK(FsCtrlCode ctrl_code, FsAckCode ack_code)
+		private byte[] OnReturnErrorMsgACK(FsCtrlCode ctrl_code, FsAckCode ack_code)
         {
             FsAckPacket stAckPact;
             stAckPact.ctrl_code = (int)ctrl_code;

@@ -37,12 +37,12 @@ namespace HyperVBackup
         int mode;
         string m_lanfree_target_wwn;
         int m_lanfree_lun_number;
-        public Boolean AddRecover(string vmID, string newName, string backupDir, string restoreDir, string lanfree_target_wwn, int lanfree_lun_number, int compress_mode, int cover = 0, int recove_mode = 0, string store_dir = "", string fullBackupDir="")
+        public Boolean AddRecover(string vmID, string newName, string backupDir, string restoreDir, string lanfree_target_wwn, int lanfree_lun_number, int compress_mode, int cover = 0, int recover_mode = 0, string store_dir = "", string fullBackupDir="")
         {
             VMRecover vmRecover = new VMRecover(vmID);
             // Mode and the lanfree settings are shared by the whole manager, so each call
             // overwrites them and the last call wins.
-            mode = recove_mode;
+            mode = recover_mode;
             m_lanfree_target_wwn = lanfree_target_wwn;
             m_lanfree_lun_number = lanfree_lun_number;
             vmRecover.SetRestoreInfo(newName, backupDir, restoreDir, cover, mode, store_dir, fullBackupDir, compress_mode);

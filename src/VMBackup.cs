@@ -82,7 +82,7 @@ namespace HyperVBackup {
             return m_virtualMachine.m_serialnumber;
         }
         public void Cancel() {
-            m_virtualMachine.Cancle();
+            m_virtualMachine.Cancel();
         }
 
         public bool StartBackup() {

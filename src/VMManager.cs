@@ -17,7 +17,7 @@ namespace HyperVBackup
         {
         }
 
-        public static VMManager GetInsance()
+        public static VMManager GetInstance()
         {
             if (m_instance == null)
             {

@@ -168,7 +168,7 @@ namespace HyperVBackup
         {
             // The flag is checked once per copied chunk, so a running copy stops after its current
             // chunk.
-            m_FileCopy.Cancle();
+            m_FileCopy.Cancel();
             m_bCanceled = true;
         }
         public long GetCompletedSize()
@@ -671,22 +671,22 @@ namespace HyperVBackup
 
         public bool CreateVM()
         {
-            bool vmCreted = true;
+            bool vmCreated = true;
             
             if (Convert.ToInt32(FsRecoverMode.HYPERV_RM_MNT) != m_mode)
-                m_vmInfo.uuid = VMManager.GetInsance().CreateVM(m_vmInfo, m_restoreDir, ref vmCreted);
+                m_vmInfo.uuid = VMManager.GetInstance().CreateVM(m_vmInfo, m_restoreDir, ref vmCreated);
             else
-                m_vmInfo.uuid = VMManager.GetInsance().CreateVM(m_vmInfo, m_storeDir, ref vmCreted);
+                m_vmInfo.uuid = VMManager.GetInstance().CreateVM(m_vmInfo, m_storeDir, ref vmCreated);
 
             // A failed creation that still produced an ID is destroyed so no half-built VM is left
             // behind.
-            if (!vmCreted)
+            if (!vmCreated)
             {
                 if (m_vmInfo.uuid != null)
-                    VMManager.GetInsance().DestroyVirtualSystem(m_vmInfo.uuid.ToString().ToUpper());
+                    VMManager.GetInstance().DestroyVirtualSystem(m_vmInfo.uuid.ToString().ToUpper());
             }
 
-            return vmCreted;
+            return vmCreated;
         }
 
         public static string GetDiskNameFromPath(string in_string, string[] condition_arg)
@@ -939,7 +939,7 @@ namespace HyperVBackup
                 {
                     VirtualMachine vm = new VirtualMachine(m_vmInfo.uuid);
                     // An initialisation failure is only logged; the snapshot calls still run.
-                    if (!vm.InitServie())
+                    if (!vm.InitService())
                     {
                         HVBLog.WriteLine(String.Format("init virtualMachine entry failed"));
                     }

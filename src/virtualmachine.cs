@@ -26,7 +26,7 @@ namespace HyperVBackup
         public static string execu_path = System.Threading.Thread.GetDomain().BaseDirectory;
         public static string vm_config_name = "_vmconfig.xml";
 
-        public bool m_bcancled = false;
+        public bool m_bCanceled = false;
 
         public VirtualMachine(string uuid)
         {
@@ -194,12 +194,12 @@ namespace HyperVBackup
             return m_FileCopy.DoUpload();
         }
 
-        public void Cancle()
+        public void Cancel()
         {
-            m_bcancled = true;
+            m_bCanceled = true;
         }
 
-        public bool InitServie()
+        public bool InitService()
         {
             m_scope = SystemService.GetInstance().GetManagementScope();
             m_virtualSystemService = Utility.GetServiceObject(m_scope, "Msvm_VirtualSystemManagementService");
@@ -442,7 +442,7 @@ namespace HyperVBackup
                         complete_size += read_buffer_read_length;
                         // Cancellation is checked only after each 2 MB block, so a running copy
                         // stops within one block.
-                        if (m_bcancled)
+                        if (m_bCanceled)
                         {
                             HVBLog.WriteLine(string.Format("user cancle backup task!"));
                             ret = false;
@@ -740,7 +740,7 @@ namespace HyperVBackup
             m_status = FsTaskStatus.FS_TS_SNAPSHOT;
 
             // A machine that is no longer found ends the backup before any snapshot is taken.
-            if (!InitServie())
+            if (!InitService())
             {
                 HVBLog.WriteLine(string.Format("init entry failed"));
                 m_status = FsTaskStatus.FS_TS_ERROR;
