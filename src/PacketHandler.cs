@@ -696,7 +696,7 @@ namespace HyperVBackup
             return byteAck;
         }
 
-        public static Boolean ShowNetworkInterfaces(ref String ipstr, ref String macstr2)
+        public static Boolean ShowNetworkInterfaces(ref String ipstr, ref String out_macstr)
         {
             IPGlobalProperties computerProperties = IPGlobalProperties.GetIPGlobalProperties();
             NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
@@ -752,7 +752,7 @@ namespace HyperVBackup
                                 find_ip = true;
                                 Console.WriteLine(ip.Address.ToString());
                                 ipstr = localIp;
-                                macstr2 = macstr;
+                                out_macstr = macstr;
                                 break;
                             }
 

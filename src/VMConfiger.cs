@@ -41,11 +41,11 @@ namespace HyperVBackup {
                     vmInfo.cpuNum = int.Parse(node.InnerText);
                 }
                 else if (node.Name == "disks_info") {
-                    XmlNodeList xnl1 = node.ChildNodes;
-                    foreach (XmlNode node1 in xnl1) {
+                    XmlNodeList childNodes = node.ChildNodes;
+                    foreach (XmlNode child in childNodes) {
                         DiskInfo diskInfo = new DiskInfo();
-                        diskInfo.path = node1.InnerText;
-                        XmlElement xe_diskinfo = (XmlElement)node1;
+                        diskInfo.path = child.InnerText;
+                        XmlElement xe_diskinfo = (XmlElement)child;
                         // bool.Parse, long.Parse and int.Parse throw on a missing attribute,
                         // because GetAttribute returns "" in that case.
                         diskInfo.tail = bool.Parse(xe_diskinfo.GetAttribute("tail"));
@@ -67,10 +67,10 @@ namespace HyperVBackup {
                     }
                 }
                 else if (node.Name == "nics_info") {
-                    XmlNodeList xnl1 = node.ChildNodes;
-                    foreach (XmlNode node1 in xnl1) {
+                    XmlNodeList childNodes = node.ChildNodes;
+                    foreach (XmlNode child in childNodes) {
                         Nic nic = new Nic();
-                        XmlElement xe = (XmlElement)node1;
+                        XmlElement xe = (XmlElement)child;
                         nic.mac = xe.GetAttribute("mac");
                         nic.staticmacaddress = bool.Parse(xe.GetAttribute("staticmac"));
                         nic.elementname = xe.GetAttribute("elementname");
@@ -87,7 +87,7 @@ namespace HyperVBackup {
         /// Reads vmconfig.xml from restoreDir and rebuilds each disk path under restoreDir. Load
         /// and parse errors are not caught and reach the caller.
         /// </summary>
-        public static VMInfo GetVMConfig2(string restoreDir, bool bmount)
+        public static VMInfo GetRestoreVMConfig(string restoreDir, bool bmount)
         {
             VMInfo vmInfo = new VMInfo();
             string configXmlPath = restoreDir + "\\vmconfig.xml";
@@ -116,11 +116,11 @@ namespace HyperVBackup {
                 }
                 else if (node.Name == "disks_info")
                 {
-                    XmlNodeList xnl1 = node.ChildNodes;
-                    foreach (XmlNode node1 in xnl1)
+                    XmlNodeList childNodes = node.ChildNodes;
+                    foreach (XmlNode child in childNodes)
                     {
                         DiskInfo diskInfo = new DiskInfo();
-                        XmlElement xe_diskinfo = (XmlElement)node1;
+                        XmlElement xe_diskinfo = (XmlElement)child;
                         diskInfo.tail = bool.Parse(xe_diskinfo.GetAttribute("tail"));
                         diskInfo.size = long.Parse(xe_diskinfo.GetAttribute("size"));
                         string disk_ctrl_str = "";
@@ -138,7 +138,7 @@ namespace HyperVBackup {
                         // "a_b.vhdx". No backslash is added, so restoreDir must already end with
                         // one. The name keeps the original spaces.
                         if (bmount) {
-                            string file_path = node1.InnerText;
+                            string file_path = child.InnerText;
                             // LastIndexOf returns -1 when there is no backslash, so +1 keeps the
                             // whole string as the file name.
                             string path = file_path.Substring(file_path.LastIndexOf("\\")+1);
@@ -147,7 +147,7 @@ namespace HyperVBackup {
                         }
                         else
                         {
-                            string file_path = node1.InnerText;
+                            string file_path = child.InnerText;
                             string path = file_path.Substring(file_path.LastIndexOf("\\") + 1);
                             // Without bmount the disk is expected in the "Virtual Hard Disks"
                             // subfolder, with its name unchanged.
@@ -160,11 +160,11 @@ namespace HyperVBackup {
                 }
                 else if (node.Name == "nics_info")
                 {
-                    XmlNodeList xnl1 = node.ChildNodes;
-                    foreach (XmlNode node1 in xnl1)
+                    XmlNodeList childNodes = node.ChildNodes;
+                    foreach (XmlNode child in childNodes)
                     {
                         Nic nic = new Nic();
-                        XmlElement xe = (XmlElement)node1;
+                        XmlElement xe = (XmlElement)child;
                         nic.mac = xe.GetAttribute("mac");
                         nic.staticmacaddress = bool.Parse(xe.GetAttribute("staticmac"));
                         nic.elementname = xe.GetAttribute("elementname");
@@ -181,7 +181,7 @@ namespace HyperVBackup {
         /// Adds the disks from vmconfig2.xml to fulldisksInfo and reads nothing else. Returns false
         /// only when that file does not exist.
         /// </summary>
-        public static bool GetVMConfig3(string restoreDir, ref VMInfo vmInfo)
+        public static bool GetFullPointDisks(string restoreDir, ref VMInfo vmInfo)
         {
             string fullconfig_path = restoreDir + "\\vmconfig2.xml";
 
@@ -200,11 +200,11 @@ namespace HyperVBackup {
             {
                 if (node.Name == "disks_info")
                 {
-                    XmlNodeList xnl1 = node.ChildNodes;
-                    foreach (XmlNode node1 in xnl1)
+                    XmlNodeList childNodes = node.ChildNodes;
+                    foreach (XmlNode child in childNodes)
                     {
                         DiskInfo diskInfo = new DiskInfo();
-                        XmlElement xe_diskinfo = (XmlElement)node1;
+                        XmlElement xe_diskinfo = (XmlElement)child;
                         // Defaults are set first; controller_type stays -1 when the attribute is
                         // empty, and address is never read from this file.
                         diskInfo.tail = false;
@@ -212,7 +212,7 @@ namespace HyperVBackup {
                         diskInfo.controller_type = -1;
                         diskInfo.address = 0;
 
-                        string file_path = node1.InnerText;
+                        string file_path = child.InnerText;
                         string path = file_path.Substring(file_path.LastIndexOf("\\") + 1);
                         diskInfo.name = path;
                         diskInfo.path = restoreDir + "\\Virtual Hard Disks\\" + path;
@@ -257,10 +257,10 @@ namespace HyperVBackup {
                     vmInfo.cpuNum = int.Parse(node.InnerText);
                 }
                 else if (node.Name == "disks_info") {
-                    XmlNodeList xnl1 = node.ChildNodes;
-                    foreach (XmlNode node1 in xnl1) {
+                    XmlNodeList childNodes = node.ChildNodes;
+                    foreach (XmlNode child in childNodes) {
                         DiskInfo diskInfo = new DiskInfo();
-                        XmlElement xe_diskinfo = (XmlElement)node1;
+                        XmlElement xe_diskinfo = (XmlElement)child;
                         diskInfo.tail = bool.Parse(xe_diskinfo.GetAttribute("tail"));
                         diskInfo.size = long.Parse(xe_diskinfo.GetAttribute("size"));
                         string disk_ctrl_str = "";
@@ -272,7 +272,7 @@ namespace HyperVBackup {
                             diskInfo.controller_type = -1;
                         }
                         diskInfo.address = int.Parse(xe_diskinfo.GetAttribute("address"));
-                        string file_path = node1.InnerText;
+                        string file_path = child.InnerText;
                         string path = file_path.Substring(file_path.LastIndexOf("\\") + 1);
                         diskInfo.name = path;
                         diskInfo.path = restoreDir + "\\Virtual Hard Disks\\" + path;
@@ -281,10 +281,10 @@ namespace HyperVBackup {
                     }
                 }
                 else if (node.Name == "nics_info") {
-                    XmlNodeList xnl1 = node.ChildNodes;
-                    foreach (XmlNode node1 in xnl1) {
+                    XmlNodeList childNodes = node.ChildNodes;
+                    foreach (XmlNode child in childNodes) {
                         Nic nic = new Nic();
-                        XmlElement xe = (XmlElement)node1;
+                        XmlElement xe = (XmlElement)child;
                         nic.mac = xe.GetAttribute("mac");
                         nic.staticmacaddress = bool.Parse(xe.GetAttribute("staticmac"));
                         nic.elementname = xe.GetAttribute("elementname");
@@ -294,27 +294,27 @@ namespace HyperVBackup {
                 }
             }
 
-            // vmconfig2.xml is optional here. Unlike GetVMConfig3, this block never reads "tail",
-            // so tail stays false.
+            // vmconfig2.xml is optional here. Unlike GetFullPointDisks, this block never reads
+            // "tail", so tail stays false.
             string fullconfig_path = restoreDir + "\\vmconfig2.xml";
 
             if (System.IO.File.Exists(fullconfig_path)) {
-                XmlDocument xmlDoc2 = new XmlDocument();
-                xmlDoc2.Load(fullconfig_path);
+                XmlDocument fullXmlDoc = new XmlDocument();
+                fullXmlDoc.Load(fullconfig_path);
 
-                XmlNodeList xmlNL2 = xmlDoc2.SelectSingleNode("vm").ChildNodes;
-                foreach (XmlNode node in xmlNL2) {
+                XmlNodeList fullXmlNL = fullXmlDoc.SelectSingleNode("vm").ChildNodes;
+                foreach (XmlNode node in fullXmlNL) {
                     if (node.Name == "disks_info") {
-                        XmlNodeList xnl1 = node.ChildNodes;
-                        foreach (XmlNode node1 in xnl1) {
+                        XmlNodeList childNodes = node.ChildNodes;
+                        foreach (XmlNode child in childNodes) {
                             DiskInfo diskInfo = new DiskInfo();
-                            XmlElement xe_diskinfo = (XmlElement)node1;
+                            XmlElement xe_diskinfo = (XmlElement)child;
                             diskInfo.tail = false;
                             diskInfo.size = 0;
                             diskInfo.controller_type = -1;
                             diskInfo.address = 0;
 
-                            string file_path = node1.InnerText;
+                            string file_path = child.InnerText;
                             string path = file_path.Substring(file_path.LastIndexOf("\\") + 1);
                             diskInfo.name = path;
                             diskInfo.path = restoreDir + "\\Virtual Hard Disks\\" + path;

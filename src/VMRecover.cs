@@ -109,8 +109,8 @@ namespace HyperVBackup
             // m_restoreDir.
             if (m_vmInfo == null)
             {
-                m_vmInfo = VMConfiger.GetVMConfig2(m_restoreDir,false);
-                VMConfiger.GetVMConfig3(m_restoreDir, ref m_vmInfo);
+                m_vmInfo = VMConfiger.GetRestoreVMConfig(m_restoreDir,false);
+                VMConfiger.GetFullPointDisks(m_restoreDir, ref m_vmInfo);
             }
             // Full-point disks are searched before incremental ones, so a name found in both lists
             // takes its size from the full point.
@@ -386,9 +386,9 @@ namespace HyperVBackup
             {
                 if ( m_vmInfo == null)
                 {
-                    m_vmInfo = VMConfiger.GetVMConfig2(m_restoreDir, true);
+                    m_vmInfo = VMConfiger.GetRestoreVMConfig(m_restoreDir, true);
                     //get full disk config from m_restoreDir
-                    VMConfiger.GetVMConfig3(m_restoreDir, ref m_vmInfo);
+                    VMConfiger.GetFullPointDisks(m_restoreDir, ref m_vmInfo);
                 }
             }
                 
@@ -483,10 +483,10 @@ namespace HyperVBackup
             }
             if (!flag)
             {
-                System.Xml.XmlElement xe1 = doc.CreateElement("VM");
-                xe1.SetAttribute("OrgID", orgVMID);
-                xe1.SetAttribute("NewID", newVMID);
-                doc.SelectSingleNode("VMMap").AppendChild(xe1);
+                System.Xml.XmlElement vm_element = doc.CreateElement("VM");
+                vm_element.SetAttribute("OrgID", orgVMID);
+                vm_element.SetAttribute("NewID", newVMID);
+                doc.SelectSingleNode("VMMap").AppendChild(vm_element);
             }
             doc.Save(mapfile);
         }
