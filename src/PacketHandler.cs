@@ -973,12 +973,12 @@ namespace HyperVBackup
             {
                  LocalAgentBasicInfo stAgentBasicInfo = new LocalAgentBasicInfo();
 
-                ManagementObjectSearcher wmiqueryvolume = new ManagementObjectSearcher("select Caption,OSArchitecture,CSName from Win32_OperatingSystem");
-                ManagementObjectCollection volumecol = wmiqueryvolume.Get();
-                foreach (ManagementObject volumevar in volumecol)
+                ManagementObjectSearcher wmiqueryos = new ManagementObjectSearcher("select Caption,OSArchitecture,CSName from Win32_OperatingSystem");
+                ManagementObjectCollection oscol = wmiqueryos.Get();
+                foreach (ManagementObject osvar in oscol)
                 {
-                    stAgentBasicInfo.computer_name = (string)volumevar.Properties["CSName"].Value;
-                    stAgentBasicInfo.os_version_str = (string) volumevar.Properties["Caption"].Value;
+                    stAgentBasicInfo.computer_name = (string)osvar.Properties["CSName"].Value;
+                    stAgentBasicInfo.os_version_str = (string) osvar.Properties["Caption"].Value;
                     stAgentBasicInfo.mac_addr = null;
                     string ipstr=null;
                     ShowNetworkInterfaces(ref ipstr, ref stAgentBasicInfo.mac_addr);
@@ -1308,56 +1308,56 @@ namespace HyperVBackup
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.XmlResolver = null;
             xmldoc.Load(fullpath);
-            XmlNodeList VMs = xmldoc.SelectSingleNode("BackupPointInfo").ChildNodes;
-            foreach (XmlNode VM in VMs)
+            XmlNodeList fields = xmldoc.SelectSingleNode("BackupPointInfo").ChildNodes;
+            foreach (XmlNode field in fields)
             {
-                if (VM.Name == "bk_timestamp")
-                    backuppoint_info._bk_timestamp = Int64.Parse(VM.InnerText);
-                else if (VM.Name == "task_id")
-                    backuppoint_info._task_id = Int32.Parse(VM.InnerText);
-                else if (VM.Name == "bk_type")
-                    backuppoint_info._bk_type = Int32.Parse(VM.InnerText);
-                else if (VM.Name == "compress_format")
+                if (field.Name == "bk_timestamp")
+                    backuppoint_info._bk_timestamp = Int64.Parse(field.InnerText);
+                else if (field.Name == "task_id")
+                    backuppoint_info._task_id = Int32.Parse(field.InnerText);
+                else if (field.Name == "bk_type")
+                    backuppoint_info._bk_type = Int32.Parse(field.InnerText);
+                else if (field.Name == "compress_format")
                 {
-                    string compress_format = VM.InnerText;
+                    string compress_format = field.InnerText;
                     if (compress_format == "null_value")
                     {
                         backuppoint_info._compress_format = 1;
                     }
                     else
                     {
-                        backuppoint_info._compress_format = Int32.Parse(VM.InnerText);
+                        backuppoint_info._compress_format = Int32.Parse(field.InnerText);
                     }
                 }
-                else if (VM.Name == "storage_format")
-                    backuppoint_info._storage_format = Int32.Parse(VM.InnerText);
-                else if (VM.Name == "bk_mode")
-                    backuppoint_info._bk_mode = Int32.Parse(VM.InnerText);
-                else if (VM.Name == "vm_size")
-                    backuppoint_info._vm_size = Int64.Parse(VM.InnerText);
-                else if (VM.Name == "vm_uuid")
-                    backuppoint_info._vm_uuid = VM.InnerText;
-                else if (VM.Name == "vm_name")
-                    backuppoint_info._vm_name = VM.InnerText;
-                else if (VM.Name == "host_ip")
-                    backuppoint_info._host_ip = VM.InnerText;
-                else if (VM.Name == "vc_ip")
-                    backuppoint_info._vc_ip = VM.InnerText;
-                else if (VM.Name == "user_uuid")
-                    backuppoint_info._user_uuid = VM.InnerText;
-                else if (VM.Name == "user_name")
-                    backuppoint_info._user_name = VM.InnerText;
-                else if (VM.Name == "BackupPointUuid")
-                    backuppoint_info._bk_uuid = VM.InnerText;
-                else if (VM.Name == "full_storage_path")
+                else if (field.Name == "storage_format")
+                    backuppoint_info._storage_format = Int32.Parse(field.InnerText);
+                else if (field.Name == "bk_mode")
+                    backuppoint_info._bk_mode = Int32.Parse(field.InnerText);
+                else if (field.Name == "vm_size")
+                    backuppoint_info._vm_size = Int64.Parse(field.InnerText);
+                else if (field.Name == "vm_uuid")
+                    backuppoint_info._vm_uuid = field.InnerText;
+                else if (field.Name == "vm_name")
+                    backuppoint_info._vm_name = field.InnerText;
+                else if (field.Name == "host_ip")
+                    backuppoint_info._host_ip = field.InnerText;
+                else if (field.Name == "vc_ip")
+                    backuppoint_info._vc_ip = field.InnerText;
+                else if (field.Name == "user_uuid")
+                    backuppoint_info._user_uuid = field.InnerText;
+                else if (field.Name == "user_name")
+                    backuppoint_info._user_name = field.InnerText;
+                else if (field.Name == "BackupPointUuid")
+                    backuppoint_info._bk_uuid = field.InnerText;
+                else if (field.Name == "full_storage_path")
                 {
-                    if (VM.InnerText == "null_value")
+                    if (field.InnerText == "null_value")
                     {
                         backuppoint_info._full_storage_path = "";
                     }
                     else
                     {
-                        backuppoint_info._full_storage_path = VM.InnerText;
+                        backuppoint_info._full_storage_path = field.InnerText;
                     }
 
                     if (backuppoint_info._lun_path.Length == 0)
@@ -1366,15 +1366,15 @@ namespace HyperVBackup
                     }
 
                 }
-                else if (VM.Name == "transport_mode")
-                    backuppoint_info._transoprt_mode = Int32.Parse(VM.InnerText);
-                else if (VM.Name == "serialnumber")
-                    backuppoint_info._serialnumber = VM.InnerText;
-                else if (VM.Name == "snap_label")
-                    backuppoint_info._lun_path = VM.InnerText;
-                else if (VM.Name == "BackupFinishFlag")
+                else if (field.Name == "transport_mode")
+                    backuppoint_info._transoprt_mode = Int32.Parse(field.InnerText);
+                else if (field.Name == "serialnumber")
+                    backuppoint_info._serialnumber = field.InnerText;
+                else if (field.Name == "snap_label")
+                    backuppoint_info._lun_path = field.InnerText;
+                else if (field.Name == "BackupFinishFlag")
                 {
-                    backuppoint_info._is_finish = Int32.Parse(VM.InnerText);
+                    backuppoint_info._is_finish = Int32.Parse(field.InnerText);
                 }
 
             }

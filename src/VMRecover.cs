@@ -195,8 +195,8 @@ namespace HyperVBackup
             FileInfo srcFileInfo = new FileInfo(SrcFile);
             
             long llFileSize = srcFileInfo.Length;
-        const int m_buffer_size = 2 * 1024 * 1024;
-            byte[] buffer = new byte[m_buffer_size];
+            const int read_buffer_size = 2 * 1024 * 1024;
+            byte[] buffer = new byte[read_buffer_size];
             // Decompressed output goes into a separate 2 MiB buffer. One input chunk may need
             // several decompress calls, which the CONTINUE loop below performs.
             ulong compress_buffer_size = 2 * 1024 * 1024;
@@ -209,29 +209,29 @@ namespace HyperVBackup
                 // and ended after the loop.
                 dscompress.ClrDsDeCompressInit();
             }
-            int j = 0;
+            int read_length = 0;
             while (true)
             {
                 try
                 {
-                    j = readFile.Read(buffer, 0, m_buffer_size);
+                    read_length = readFile.Read(buffer, 0, read_buffer_size);
                     //Continue reading to the end of the stream
-                    if (j == 0)
+                    if (read_length == 0)
                     {
                         HVBLog.WriteLine(String.Format("read file{0} to write file{1} is done", SrcFile, DstFile));
                         break;
                     }
 
-                    ulong buffer_size = m_buffer_size;
+                    ulong buffer_size = read_buffer_size;
                     if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed == true)
                     {
                         FsCompressAction action = FsCompressAction.LZOP_RUN;
                         // The last chunk is usually shorter than the buffer, so only the bytes
                         // actually read are passed in. For example, a 5 MiB file is read as 2 MiB,
                         // 2 MiB and then 1 MiB.
-                        if (j != m_buffer_size)
+                        if (read_length != read_buffer_size)
                         {
-                            buffer_size = (ulong)j;
+                            buffer_size = (ulong)read_length;
                         }
                         int status = (int)DSCompressStatus.COMPRESS_STATUS_COMPLETED;
                         ulong decode_buffer_size = dscompress.ClrDsDeCompressData(buffer, buffer_size, compress_buffer, compress_buffer_size, ref status, (int)action);
@@ -253,11 +253,11 @@ namespace HyperVBackup
                     }
                     else
                     {
-                        writeFile.Write(buffer, 0, j);
+                        writeFile.Write(buffer, 0, read_length);
                     }
                     // Progress counts source bytes read, not bytes written, so for compressed
                     // input it tracks the size of the backup file.
-                    m_llCopySize += j;
+                    m_llCopySize += read_length;
 
                     if (m_bCanceled)
                     {
@@ -270,7 +270,7 @@ namespace HyperVBackup
                 {
                     // The chunk counted here may be partly or wholly unwritten; progress just
                     // moves past it.
-                    m_llCopySize += j;
+                    m_llCopySize += read_length;
                     HVBLog.WriteLine(String.Format("write disk failed.ex:{0}", TheException.Message));
                     ret = false;
                     break;

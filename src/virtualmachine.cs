@@ -248,13 +248,13 @@ namespace HyperVBackup
 
         private static bool CheckSnapshotMergeFinishUS()
         {
-            ObjectQuery vmQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_ConcreteJob WHERE ElementName='Merge in Progress'"));
-            ManagementObjectSearcher manager = new ManagementObjectSearcher(SystemService.GetInstance().GetManagementScope(), vmQuery);
-            System.Management.ManagementObjectCollection collection = manager.Get();
-            foreach (var vm in collection)
+            ObjectQuery jobQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_ConcreteJob WHERE ElementName='Merge in Progress'"));
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(SystemService.GetInstance().GetManagementScope(), jobQuery);
+            System.Management.ManagementObjectCollection collection = searcher.Get();
+            foreach (var job in collection)
             {
-                var name = (string)vm["ElementName"];
-                var status = (string)vm["JobStatus"];
+                var name = (string)job["ElementName"];
+                var status = (string)job["JobStatus"];
 
                 if (status.Equals("Job is running"))
                     return false;
@@ -264,13 +264,13 @@ namespace HyperVBackup
 
         private static bool CheckSnapshotMergeFinishCN()
         {
-            ObjectQuery vmQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_ConcreteJob WHERE ElementName='正在进行合并'"));
-            ManagementObjectSearcher manager = new ManagementObjectSearcher(SystemService.GetInstance().GetManagementScope(), vmQuery);
-            System.Management.ManagementObjectCollection collection = manager.Get();
-            foreach (var vm in collection)
+            ObjectQuery jobQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_ConcreteJob WHERE ElementName='正在进行合并'"));
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(SystemService.GetInstance().GetManagementScope(), jobQuery);
+            System.Management.ManagementObjectCollection collection = searcher.Get();
+            foreach (var job in collection)
             {
-                var name = (string)vm["ElementName"];
-                var status = (string)vm["JobStatus"];
+                var name = (string)job["ElementName"];
+                var status = (string)job["JobStatus"];
 
                 if (status.Equals("作业正在运行"))
                     return false;
@@ -332,13 +332,11 @@ namespace HyperVBackup
             SaveLanfreeVmConfig();
 
             List<String> disks = GetBackupFiles();
-            foreach (String dy in disks)
+            foreach (String enum_disk in disks)
             {
-
-                String enum_disk = dy;
                 // Plain concatenation, so m_backupDir must end with a path separator for the file
                 // to land inside the directory.
-                String enum_write_disk = m_backupDir + Path.GetFileName(dy);
+                String enum_write_disk = m_backupDir + Path.GetFileName(enum_disk);
 
 
                 FileStream ReadStream = new FileStream(enum_disk, FileMode.Open, FileAccess.Read, System.IO.FileShare.ReadWrite);
@@ -691,19 +689,19 @@ namespace HyperVBackup
             try
             {
 
-                ObjectQuery vmQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualSystemSettingData WHERE SystemName='{0}' and SettingType=5", m_vm["Name"].ToString()));
-                ManagementObjectSearcher manager = new ManagementObjectSearcher(m_scope, vmQuery);
-                ManagementObjectCollection collection = manager.Get();
+                ObjectQuery snapQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualSystemSettingData WHERE SystemName='{0}' and SettingType=5", m_vm["Name"].ToString()));
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(m_scope, snapQuery);
+                ManagementObjectCollection collection = searcher.Get();
 
-                foreach (ManagementObject vm in collection)
+                foreach (ManagementObject snapshot in collection)
                 {
-                    var name = (string)vm["ElementName"];
+                    var name = (string)snapshot["ElementName"];
                     // Deletes every backup snapshot of this machine whose name does not contain
                     // the label, so the label acts as the one snapshot to keep. Any exception
                     // aborts the loop and returns false, leaving earlier deletions in place.
                     if ((-1 != name.IndexOf("Full Backup Snapshot") || -1 != name.IndexOf("Difference Backup Snapshot")) && -1 == name.IndexOf(snaplabel))
                     {
-                        DeleteVmSnapshot(vm);
+                        DeleteVmSnapshot(snapshot);
                     }
                 }
             }
@@ -894,9 +892,9 @@ namespace HyperVBackup
             HVBLog.WriteLine(string.Format("Settings number: {0}", vmSettingObjects.Count));
 
             ManagementObject settingsObject = null;
-            foreach (ManagementObject b in vmSettingObjects)
+            foreach (ManagementObject setting in vmSettingObjects)
             {
-                settingsObject = b;
+                settingsObject = setting;
                 break;
             }
 
@@ -970,24 +968,24 @@ namespace HyperVBackup
 
         private ManagementObject GetVirtualSwitch(string switchPortName)
         {
-            string vmQuery = string.Format("select * from Msvm_VirtualSwitch");
-            ManagementObjectSearcher manage = new ManagementObjectSearcher(m_scope, new ObjectQuery(vmQuery));
-            ManagementObjectCollection collection = manage.Get();
+            string switchQuery = string.Format("select * from Msvm_VirtualSwitch");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(m_scope, new ObjectQuery(switchQuery));
+            ManagementObjectCollection collection = searcher.Get();
             ManagementObject vSwitch = null;
 
-            foreach (ManagementObject foo in collection)
+            foreach (ManagementObject switchObj in collection)
             {
-                string switchName = (string)foo["Name"];
+                string switchName = (string)switchObj["Name"];
                 // A switch matches when its name appears anywhere in the port path, and the first
                 // such switch wins.
                 if (switchPortName.Contains(switchName))
                 {
-                    vSwitch = foo;
+                    vSwitch = switchObj;
                     break;
                 }
             }
 
-            manage.Dispose();
+            searcher.Dispose();
 
             return vSwitch;
         }
@@ -997,13 +995,13 @@ namespace HyperVBackup
             ManagementObjectCollection vSwitchPorts = virtualSwitch.GetRelated("Msvm_SwitchPort", "Msvm_HostedAccessPoint", null, null, "Dependent", "Antecedent", false, null);
             ManagementObject vSwitchPort = null;
 
-            foreach (ManagementObject foo in vSwitchPorts)
+            foreach (ManagementObject port in vSwitchPorts)
             {
-                string ss = switchPortName.ToLower();
-                string tt = foo.GetText(System.Management.TextFormat.CimDtd20).ToLower();
-                if (tt.Contains(ss))
+                string port_name = switchPortName.ToLower();
+                string port_text = port.GetText(System.Management.TextFormat.CimDtd20).ToLower();
+                if (port_text.Contains(port_name))
                 {
-                    vSwitchPort = foo;
+                    vSwitchPort = port;
                     break;
                 }
             }
@@ -1039,13 +1037,13 @@ namespace HyperVBackup
                 HVBLog.WriteLine(string.Format("compare conf disk path:[{0}]", full_file));
 
                 // Paths are compared ignoring case because Windows paths are case insensitive.
-                DiskInfo cd = disksinfo.Find(s => string.Equals(s.path, full_file, StringComparison.CurrentCultureIgnoreCase));
+                DiskInfo match = disksinfo.Find(s => string.Equals(s.path, full_file, StringComparison.CurrentCultureIgnoreCase));
 
-                if (cd != null)
+                if (match != null)
                 {
-                    disksinfo.Remove(cd);
+                    disksinfo.Remove(match);
                 }
-                else if (full_file.IndexOf(".avhd") != -1 && cd == null)
+                else if (full_file.IndexOf(".avhd") != -1 && match == null)
                 {
                     HVBLog.WriteLine(string.Format("disk path[{0}] is a diff disk , don't have to check", full_file));
                 }
@@ -1097,9 +1095,9 @@ namespace HyperVBackup
                     #endregion
 
                     string[] disks = (string[])res["Connection"];
-                    foreach (string a in disks)
+                    foreach (string connection in disks)
                     {
-                        string diskPath = a;
+                        string diskPath = connection;
                         bool bChain = true;
                         bool tail = true;
                         // Walks a differencing chain from the attached disk toward its base. The
@@ -1237,7 +1235,7 @@ namespace HyperVBackup
             // Starts from midnight today, so any snapshot whose parsed time is earlier than today
             // is never chosen; if none qualifies, null is returned and m_snapcreatetime becomes an
             // empty string.
-            DateTime ss_max = DateTime.Today;
+            DateTime max_time = DateTime.Today;
             foreach (ManagementObject snap_temp in Snapshots)
             {
                 HVBLog.WriteLine(string.Format("{0}", snap_temp.Path.Path));
@@ -1252,10 +1250,10 @@ namespace HyperVBackup
 
                 // Dashes are turned into spaces before parsing, and parsing uses the current
                 // culture, so the accepted format depends on the thread's culture.
-                DateTime s = DateTime.Parse(temp_unique_id.Replace('-', ' '));
-                if (DateTime.Compare(s, ss_max) > 0)
+                DateTime snap_time = DateTime.Parse(temp_unique_id.Replace('-', ' '));
+                if (DateTime.Compare(snap_time, max_time) > 0)
                 {
-                    ss_max = s;
+                    max_time = snap_time;
                     unique_id = temp_unique_id;
                     snapShot = snap_temp;
                 }
@@ -1325,20 +1323,20 @@ namespace HyperVBackup
             try
             {
 
-                ObjectQuery vmQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualSystemSettingData WHERE SystemName='{0}' and SettingType=5",m_vm["Name"].ToString())); 
-                ManagementObjectSearcher manager = new ManagementObjectSearcher(m_scope, vmQuery);
-                ManagementObjectCollection collection = manager.Get();
+                ObjectQuery snapQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualSystemSettingData WHERE SystemName='{0}' and SettingType=5",m_vm["Name"].ToString())); 
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(m_scope, snapQuery);
+                ManagementObjectCollection collection = searcher.Get();
 
-                foreach (ManagementObject vm in collection)
+                foreach (ManagementObject snapshot in collection)
                 {
-                    var name = (string)vm["ElementName"];
+                    var name = (string)snapshot["ElementName"];
                     // Reduces each snapshot name to the text inside its last parentheses; that
                     // text is compared exactly, with case, against the requested key.
                     name = name.Substring(name.LastIndexOf("(") + 1);
                     name = name.Substring(0, name.Length - 1);
                     if (string.Equals(snapshotcreatetime,name))
                     {
-                        fresult = vm;
+                        fresult = snapshot;
                         break;
                     }
                 }
