@@ -135,10 +135,10 @@ namespace HyperVBackup
             int iLoop = 0;
             HVBLog.WriteLine(string.Format("Begin To Recovery."));
             m_status = FsTaskStatus.FS_TS_TRANS_DATA;
-            if(mode == 1)
+            if(mode == (int)FsRecoverMode.HYPERV_RM_LANFREE)
             {
-                // Mode 1 reads the first task, so an empty queue throws here; the mount path is
-                // only logged.
+                // Lan-free mode reads the first task, so an empty queue throws here; the mount path
+                // is only logged.
                 string backup_storage_path = m_task[0].GetBackupStoragePath();
                 string[] split = backup_storage_path.Split('\\');
                 HVBLog.WriteLine(string.Format("the lanfree task storage dir is {0}",backup_storage_path));

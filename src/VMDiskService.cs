@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Management;
 using System.Xml;
+using CommonUtil;
 using HyperVBackup.CommonUtil;
 
 namespace HyperVBackup {
@@ -16,10 +17,10 @@ namespace HyperVBackup {
             ManagementBaseObject inParams = imageMgtSvc.GetMethodParameters("GetVirtualHardDiskSettingData");
             inParams["Path"] = path;
             ManagementBaseObject outParams = imageMgtSvc.InvokeMethod("GetVirtualHardDiskSettingData", inParams, null);
-            // A return value of 4096 means the call started a job; the job's result decides
+            // A return value of Started means the call started a job; the job's result decides
             // success. Any other nonzero code is a failure.
             bool ret = true;
-            if ((uint)outParams["ReturnValue"] == 4096) {
+            if ((uint)outParams["ReturnValue"] == ReturnCode.Started) {
                 if (Utility.JobCompleted(outParams, scope)) {
                     System.Console.WriteLine("GetVirtualHardDiskSettingData was successful.");
                 }
@@ -28,7 +29,7 @@ namespace HyperVBackup {
                     ret = false;
                 }
             }
-            else if ((uint)outParams["ReturnValue"] == 0) {
+            else if ((uint)outParams["ReturnValue"] == ReturnCode.Completed) {
                 string disk_settingdata_xml_str = outParams["SettingData"].ToString();
                 HVBLog.WriteLine(String.Format("GetVirtualHardDiskSettingData ret. ReturnValue:{0}", disk_settingdata_xml_str));
             }
@@ -54,7 +55,7 @@ namespace HyperVBackup {
             int disk_type = 0;
             ManagementBaseObject outParams = imageMgtSvc.InvokeMethod("GetVirtualHardDiskInfo", inParams, null);
             if (outParams != null) {
-                if ((uint)outParams["ReturnValue"] == 0) {
+                if ((uint)outParams["ReturnValue"] == ReturnCode.Completed) {
                     string diskInfo = (string)outParams["Info"];
                     parent = FoundVHDParent(diskInfo); 
                     max_internal_size = FoundVHDMaxInternalSize(diskInfo);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Management;
 using System.IO;
 using System.Xml;
+using CommonUtil;
 using HyperVBackup.CommonUtil;
 using System.Threading;
 using ClrCompress;
@@ -388,7 +389,7 @@ namespace HyperVBackup
                                     ulong flush_length = compress.ClrDsCompressData(read_buffer, 0, write_buffer, (ulong)write_buffer_size, ref flush_code, (int)FsCompressAction.LZOP_FLUSH);
                                     WriteStream.Write(write_buffer, 0, (int)flush_length);
                                 }
-                                ret = flush_code != (int)FsCompressCode.FS_COMPRESS_FLUSED;
+                                ret = flush_code != (int)FsCompressCode.FS_COMPRESS_ERROR;
                             }
                             break;
                         }
@@ -422,7 +423,7 @@ namespace HyperVBackup
                                 WriteStream.Write(write_buffer, 0, (int)after_compress_length);
                             }
 
-                            if (err_code == (int)FsCompressCode.FS_COMPRESS_FLUSED)
+                            if (err_code == (int)FsCompressCode.FS_COMPRESS_ERROR)
                             {
                                 HVBLog.WriteLine(string.Format("compress action is return failed"));
                                 ret = false;
@@ -807,9 +808,9 @@ namespace HyperVBackup
                     m_virtualSystemService.InvokeMethod("CreateVirtualSystemSnapshot", inParams, null);
 
             uint retCode = (uint)outParams["ReturnValue"];
-            // 4096 means the method started an asynchronous job, whose outcome must be waited on
+            // Started means the method started an asynchronous job, whose outcome must be waited on
             // before the snapshot can be looked up and renamed.
-            if (retCode == 4096)
+            if (retCode == ReturnCode.Started)
             {
                 if (Utility.JobCompleted(outParams, m_scope))
                 {
@@ -824,7 +825,7 @@ namespace HyperVBackup
                     HVBLog.WriteLine(string.Format("Failed to create snapshot VM"));
                 }
             }
-            else if (retCode == 0)
+            else if (retCode == ReturnCode.Completed)
             {
                 HVBLog.WriteLine(string.Format("Snapshot was created successfully."));
                 bRet = true;
@@ -1274,9 +1275,9 @@ namespace HyperVBackup
                 ManagementBaseObject outParams =
                     m_virtualSystemService.InvokeMethod("RemoveVirtualSystemSnapshot", inParams, null);
 
-                // 4096 means an asynchronous job; its failure is only logged and the snapshot
+                // Started means an asynchronous job; its failure is only logged and the snapshot
                 // object is disposed either way.
-                if ((uint)outParams["ReturnValue"] == 4096)
+                if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
                 {
                     if (Utility.JobCompleted(outParams, m_scope))
                     {
@@ -1287,7 +1288,7 @@ namespace HyperVBackup
                         HVBLog.WriteLine(string.Format("Failed to remove snapshot VM"));
                     }
                 }
-                else if ((uint)outParams["ReturnValue"] == 0)
+                else if ((uint)outParams["ReturnValue"] == ReturnCode.Completed)
                 {
                     HVBLog.WriteLine(string.Format(inParams["SnapshotSettingData"].ToString()));
                     HVBLog.WriteLine(string.Format("Snapshot was removed successfully."));
@@ -1386,7 +1387,7 @@ namespace HyperVBackup
             ManagementBaseObject outParams =
                 virtualSystemService.InvokeMethod("ModifyVirtualSystem", inParams, null);
 
-            if ((uint)outParams["ReturnValue"] == 4096)
+            if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
             {
                 if (Utility.JobCompleted(outParams, scope))
                 {
@@ -1397,7 +1398,7 @@ namespace HyperVBackup
                     Console.WriteLine("Failed to Modify VM");
                 }
             }
-            else if ((uint)outParams["ReturnValue"] == 0)
+            else if ((uint)outParams["ReturnValue"] == ReturnCode.Completed)
             {
                 Console.WriteLine("VM '{0}' was renamed successfully.", m_vm["ElementName"]);
             }
