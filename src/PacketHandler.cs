@@ -191,7 +191,6 @@ namespace HyperVBackup
                         FsControlPacket stControlPack = (FsControlPacket)ByteConvertHelper.Bytes2Object(PacketDetail, typeof(FsControlPacket));
 
                         //combine packet head and packet detail
-                        byteData = new byte[headerlen+ PacketDetail.Length];
                         byteData = byteDataHead.Concat(PacketDetail).ToArray();
 
                         //log
@@ -688,7 +687,7 @@ namespace HyperVBackup
             }
             
             FsAckPacket stAckPact;
-            stAckPact.ack_code = (ret == true ? FsAckCode.FS_ACK_OK : FsAckCode.FS_ACK_AUTH_FAILED);
+            stAckPact.ack_code = (ret ? FsAckCode.FS_ACK_OK : FsAckCode.FS_ACK_AUTH_FAILED);
             stAckPact.ctrl_code = (int)FsCtrlCode.FS_CTRL_HOST_AUTHENCATION;
             byte[] byteAck = GetSendBytes(null, stAckPact);
 
@@ -763,9 +762,7 @@ namespace HyperVBackup
                  if( find_ip )
                      break;
             }
-            if (find_ip == true)
-                return true;
-            return false;
+            return find_ip;
         }
 
         public static bool GetLanFreeDiskByVolumeName(string lun_uuid, ref List<LanFreeDiskInfo> volume_path)
@@ -1190,8 +1187,8 @@ namespace HyperVBackup
                 byte[] headByte = ByteConvertHelper.Object2Bytes(new FsPacketHeader()
                                     {
                                         magic_num = 0x11111111,
-                                        body_lenPacket = (int)(64 + responselen + 8),
-                                        body_lenModule = (int)(responselen + 16),
+                                        body_lenPacket = 64 + responselen + 8,
+                                        body_lenModule = responselen + 16,
                                         msg_type = FsMsgType.FS_MT_ACK,
                                         len = responselen + 8
                                     }
@@ -1452,7 +1449,7 @@ namespace HyperVBackup
             }
             else
             {
-                List<DiskInfo> _disks = hypervVm.GetDriverDisksInfo(out disk_total_size);
+                hypervVm.GetDriverDisksInfo(out disk_total_size);
                 HVBLog.WriteLine(String.Format("get vm disk total size {0}", disk_total_size));
             }
 
@@ -1619,7 +1616,7 @@ namespace HyperVBackup
 
             int len = (int)fs.Length;
             byte[] byteArray = new byte[len];
-            int byteLen = fs.Read(byteArray, 0, byteArray.Length);
+            fs.Read(byteArray, 0, byteArray.Length);
             fs.Close();
 
             out_data_body = System.Text.Encoding.UTF8.GetString(byteArray);
@@ -1639,8 +1636,8 @@ namespace HyperVBackup
 
             FsVmBackupConfigInfo response_config_info = new FsVmBackupConfigInfo();
             response_config_info.data_len = out_data_len;
-            CommonUtil2.bytecpy_s(response_config_info.config_file_name, 128, CommonUtil2.ToByteArray(config_info.config_file_name, (int)128));
-            CommonUtil2.bytecpy_s(response_config_info.relative_storage_path, 256, CommonUtil2.ToByteArray(config_info.relative_storage_path, (int)256));
+            CommonUtil2.bytecpy_s(response_config_info.config_file_name, 128, CommonUtil2.ToByteArray(config_info.config_file_name, 128));
+            CommonUtil2.bytecpy_s(response_config_info.relative_storage_path, 256, CommonUtil2.ToByteArray(config_info.relative_storage_path, 256));
 
             CommonUtil2.bytecpy_s(response_config_info.file_data, 1047000, System.Text.Encoding.UTF8.GetBytes(out_data_body));
 
@@ -1692,8 +1689,8 @@ namespace HyperVBackup
             stAckPact.ctrl_code = (int)FsCtrlCode.FS_CTRL_GET_available_AGENT_FC_TARGET;
             stAckPact.ack_code = errcode;
             FsVmAgentAdapterResponse response=new FsVmAgentAdapterResponse();
-            CommonUtil2.bytecpy_s(response.target_name, 128, CommonUtil2.ToByteArray(adapterinfo.node_wwn,(int)256));
-            CommonUtil2.bytecpy_s(response.adapter_name, 128, CommonUtil2.ToByteArray( adapterinfo.adapter_name,(int)256));
+            CommonUtil2.bytecpy_s(response.target_name, 128, CommonUtil2.ToByteArray(adapterinfo.node_wwn,256));
+            CommonUtil2.bytecpy_s(response.adapter_name, 128, CommonUtil2.ToByteArray( adapterinfo.adapter_name,256));
             byte[] byteAck = GetSendBytes(response, stAckPact);
            
             HVBLog.WriteLine(String.Format("Processed FS_CTRL_GET_available_AGENT_FC_TARGET."));
@@ -2007,16 +2004,14 @@ namespace HyperVBackup
             /*1.unpack the buffer to stucture*/
             FsVmBackupRequest stBackupRequest = (FsVmBackupRequest)ByteConvertHelper.Bytes2Object(bytesbackupDetail, typeof(FsVmBackupRequest));
 
-            string backupdir = "";
-            backupdir =  CommonUtil2.BytesToString(stBackupRequest.upload_url, 256);
+            string backupdir = CommonUtil2.BytesToString(stBackupRequest.upload_url, 256);
             
             FsVmDataProcessInfo stVDSTaskInfo = new FsVmDataProcessInfo();
             stVDSTaskInfo.error_code = 0;
             
             //get storage free space
-            string backupfolder = backupdir ;
             UInt64 retLen = 0;
-            ret=GetFreeSpaceOfPathInBytes(backupfolder,ref retLen);
+            ret=GetFreeSpaceOfPathInBytes(backupdir,ref retLen);
             stVDSTaskInfo.retlen=retLen;
             if(!ret)
             {
@@ -2411,7 +2406,7 @@ namespace HyperVBackup
                             ret_res = false;
                             break;
                         }
-                        recv_len += Convert.ToInt64(local_data_len);
+                        recv_len += local_data_len;
                     }
                 }
 
@@ -2601,8 +2596,8 @@ namespace HyperVBackup
                 byte[] headByte = ByteConvertHelper.Object2Bytes(new FsPacketHeader()
                                     {
                                         magic_num = 0xFEFCFEFC,
-                                        body_lenPacket = (int)(64 + responselen + 8),
-                                        body_lenModule = (int)(responselen + 16),
+                                        body_lenPacket = 64 + responselen + 8,
+                                        body_lenModule = responselen + 16,
                                         msg_type = FsMsgType.FS_MT_ACK,
                                         len = responselen + 8
                                     }
@@ -2640,8 +2635,7 @@ namespace HyperVBackup
 
             int mode = stBackupRequest.mode;
 
-            string usersnaplabel = "";
-            usersnaplabel = CommonUtil2.BytesToString(stBackupRequest.upload_url, 256);
+            string usersnaplabel = CommonUtil2.BytesToString(stBackupRequest.upload_url, 256);
             string VMUUIDStr = null;
             for (int i = 0; i < stBackupRequest.vm_count; i++)
             {
@@ -2687,7 +2681,7 @@ namespace HyperVBackup
 
             FsAckPacket stAckPact ;
 
-            if (ret_result == true)
+            if (ret_result)
                 stAckPact.ack_code = FsAckCode.FS_ACK_OK;
             else
                 stAckPact.ack_code = FsAckCode.FS_ACK_ERR;
@@ -2701,9 +2695,6 @@ namespace HyperVBackup
         private unsafe byte[] OnDelBackupPoint(byte[] bytesbackupDetail)
         {
             FsVmDelPointRequest task = (FsVmDelPointRequest)ByteConvertHelper.Bytes2Object(bytesbackupDetail, typeof(FsVmDelPointRequest));
-            string labeltimestamp = "";
-
-            labeltimestamp = CommonUtil2.BytesToString(task.snap_label_timestamp, 256);
             string storage_path = CommonUtil2.BytesToString(task.storage_path,1024);
             storage_path = storage_path.Replace('/','\\');
             string backuppointpath = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Hyper-V-Backup\\HVBackup\\mount_lanfree\\"+storage_path;
@@ -2772,7 +2763,7 @@ namespace HyperVBackup
                 string download_url;
 
                 string org_full_path = "";
-                if (stRecoverS.mode != System.Convert.ToInt32(FsRecoverMode.HYPERV_RM_MNT))
+                if (stRecoverS.mode != (int)FsRecoverMode.HYPERV_RM_MNT)
                 {
                     download_url = CommonUtil2.BytesToString(stRecoverS.download_url, 256) + CommonUtil2.BytesToString(stVMInfo.backup_storage_path, 256);
                     //增量恢复
@@ -2790,7 +2781,7 @@ namespace HyperVBackup
                 string sVMName = CommonUtil2.BytesToString(stVMInfo.vm_name, 128);
                 string restore_dir,temp_dir;
 
-                if (stRecoverS.mode != System.Convert.ToInt32(FsRecoverMode.HYPERV_RM_MNT))
+                if (stRecoverS.mode != (int)FsRecoverMode.HYPERV_RM_MNT)
                 {
                     temp_dir = "";
                     restore_dir = CommonUtil2.BytesToString(stVMInfo.recover_path, 256);

@@ -50,8 +50,7 @@ namespace HyperVBackup {
                         // because GetAttribute returns "" in that case.
                         diskInfo.tail = bool.Parse(xe_diskinfo.GetAttribute("tail"));
                         diskInfo.size = long.Parse(xe_diskinfo.GetAttribute("size"));
-                        string disk_ctrl_str = "";
-                        disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
+                        string disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
                         // An absent or empty controller_type is stored as -1 so it can be told
                         // apart from a real controller type.
                         if (disk_ctrl_str != "") {
@@ -123,8 +122,7 @@ namespace HyperVBackup {
                         XmlElement xe_diskinfo = (XmlElement)child;
                         diskInfo.tail = bool.Parse(xe_diskinfo.GetAttribute("tail"));
                         diskInfo.size = long.Parse(xe_diskinfo.GetAttribute("size"));
-                        string disk_ctrl_str = "";
-                        disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
+                        string disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
                         if (disk_ctrl_str != "") {
                             diskInfo.controller_type = long.Parse(disk_ctrl_str);
                         }
@@ -218,8 +216,7 @@ namespace HyperVBackup {
                         diskInfo.path = restoreDir + "\\Virtual Hard Disks\\" + path;
                         diskInfo.size = long.Parse(xe_diskinfo.GetAttribute("size"));
                         diskInfo.tail = bool.Parse(xe_diskinfo.GetAttribute("tail"));
-                        string disk_ctrl_str = "";
-                        disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
+                        string disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
                         if (disk_ctrl_str != "")
                         {
                             diskInfo.controller_type = long.Parse(disk_ctrl_str);
@@ -263,8 +260,7 @@ namespace HyperVBackup {
                         XmlElement xe_diskinfo = (XmlElement)child;
                         diskInfo.tail = bool.Parse(xe_diskinfo.GetAttribute("tail"));
                         diskInfo.size = long.Parse(xe_diskinfo.GetAttribute("size"));
-                        string disk_ctrl_str = "";
-                        disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
+                        string disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
                         if (disk_ctrl_str != "") {
                             diskInfo.controller_type = long.Parse(disk_ctrl_str);
                         }
@@ -319,8 +315,7 @@ namespace HyperVBackup {
                             diskInfo.name = path;
                             diskInfo.path = restoreDir + "\\Virtual Hard Disks\\" + path;
                             diskInfo.size = long.Parse(xe_diskinfo.GetAttribute("size"));
-                            string disk_ctrl_str = "";
-                            disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
+                            string disk_ctrl_str = xe_diskinfo.GetAttribute("controller_type");
                             if (disk_ctrl_str != "") {
                                 diskInfo.controller_type = long.Parse(disk_ctrl_str);
                             }
@@ -402,7 +397,7 @@ namespace HyperVBackup {
         public static bool SaveVmConfig(VMInfo vmInfo, string savedDir, string save_file_name)
         {
             XmlDocument xmlDoc = new XmlDocument();
-            XmlDeclaration dec = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null); ;
+            XmlDeclaration dec = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
             xmlDoc.AppendChild(dec);
             XmlElement vm_node = xmlDoc.CreateElement("vm");
             xmlDoc.AppendChild(vm_node);

@@ -127,7 +127,6 @@ namespace HyperVBackup {
             return disk_type;
         }
         private static long FoundVHDMaxInternalSize(string diskInfo) {
-            string parent = "";
             XmlDocument VHDInfoXML = new XmlDocument();
             VHDInfoXML.LoadXml(diskInfo);
 

@@ -23,7 +23,6 @@ namespace HyperVBackup
         private string m_storeDir;
         private VMInfo m_vmInfo;
         private VMInfo m_fullvmInfo;
-        private VirtualMachine m_newVM;
         private bool m_bCanceled;
         private FileCopy m_FileCopy = new FileCopy();
         private long m_llTotalSize = 0;
@@ -62,7 +61,7 @@ namespace HyperVBackup
             // In mount mode the backup is used in place, so only a store folder under vm_dir is
             // created and the backup paths stay empty. The empty m_fullBackupDir later means there
             // is no full backup point.
-            if (Convert.ToInt32(FsRecoverMode.HYPERV_RM_MNT) != recover_mode)
+            if ((int)FsRecoverMode.HYPERV_RM_MNT != recover_mode)
             {
                 m_backupDir = backupDir;
                 m_backupDir = m_backupDir.Replace('/', '\\');
@@ -203,7 +202,7 @@ namespace HyperVBackup
             byte[] compress_buffer = new  byte[compress_buffer_size];
 
             ClrCompress.ClrDsCompress  dscompress = new ClrCompress.ClrDsCompress();
-            if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed == true)
+            if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed)
             {
                 // The decompressor keeps state across chunks, so it is initialised once per file
                 // and ended after the loop.
@@ -223,7 +222,7 @@ namespace HyperVBackup
                     }
 
                     ulong buffer_size = read_buffer_size;
-                    if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed == true)
+                    if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed)
                     {
                         FsCompressAction action = FsCompressAction.LZOP_RUN;
                         // The last chunk is usually shorter than the buffer, so only the bytes
@@ -281,7 +280,7 @@ namespace HyperVBackup
             writeFile.Flush();
             writeFile.Close();
             writeFile.Dispose();
-            if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed == true)
+            if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP && is_compressed)
             {
                 dscompress.ClrDsCompressEnd();
             }
@@ -293,8 +292,6 @@ namespace HyperVBackup
             //read config to find the backup path
             //copy vmconfig to restore path (rename)
             //copy data to restore path (batch read to batch write)
-            bool ret = false;
-            string backup_vm_id = "";
             // Lan-free backups are read from a mount folder under ProgramData, and m_backupDir
             // becomes a path relative to it. This prefixing mutates the field, so the method must
             // run only once per instance.
@@ -357,8 +354,7 @@ namespace HyperVBackup
                     }
                 }
             }
-            ret = true;
-            return ret;
+            return true;
         }
         //for vmconfig delete backup path
         public string GetBackupStoragePath()
@@ -437,7 +433,6 @@ namespace HyperVBackup
                 // used.
                 return orgVMID; //没有映射文件，还原时，使用原VMID
             }
-            bool flag = false;
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             doc.Load(mapfile);
             System.Xml.XmlNodeList xmlLst = doc.SelectSingleNode("VMMap").ChildNodes;
@@ -447,7 +442,6 @@ namespace HyperVBackup
                 // attribute that is not a GUID throws FormatException.
                 if (Guid.Parse(xmlLstSon.GetAttribute("OrgID")) == Guid.Parse(orgVMID))
                 {
-                    flag = true;
                     return Guid.Parse(xmlLstSon.GetAttribute("NewID")).ToString();
                 }
             }
@@ -651,7 +645,7 @@ namespace HyperVBackup
             //把目录强制删除，2003基础环境有.TMP文件被占用，导致无法删除，所以重试删除
             // In mount mode the restore folder is the backup point itself; only the store folder
             // made for the new VM goes.
-            string vm_store_path = Convert.ToInt32(FsRecoverMode.HYPERV_RM_MNT) != m_mode ? getStoragePath() : m_storeDir;
+            string vm_store_path = (int)FsRecoverMode.HYPERV_RM_MNT != m_mode ? getStoragePath() : m_storeDir;
             try
             {
                 // Recursive delete can fail with IOException on files still in use. The manual
@@ -673,7 +667,7 @@ namespace HyperVBackup
         {
             bool vmCreated = true;
             
-            if (Convert.ToInt32(FsRecoverMode.HYPERV_RM_MNT) != m_mode)
+            if ((int)FsRecoverMode.HYPERV_RM_MNT != m_mode)
                 m_vmInfo.uuid = VMManager.GetInstance().CreateVM(m_vmInfo, m_restoreDir, ref vmCreated);
             else
                 m_vmInfo.uuid = VMManager.GetInstance().CreateVM(m_vmInfo, m_storeDir, ref vmCreated);
@@ -683,7 +677,7 @@ namespace HyperVBackup
             if (!vmCreated)
             {
                 if (m_vmInfo.uuid != null)
-                    VMManager.GetInstance().DestroyVirtualSystem(m_vmInfo.uuid.ToString().ToUpper());
+                    VMManager.GetInstance().DestroyVirtualSystem(m_vmInfo.uuid.ToUpper());
             }
 
             return vmCreated;
@@ -868,7 +862,6 @@ namespace HyperVBackup
 
         public bool MergeAVHDFiles()
         {
-            bool bRet = true;
             bool need_merge_full = NeedMergeFullDiskList();
             if (need_merge_full)
             {
@@ -904,7 +897,7 @@ namespace HyperVBackup
                     }
                 }
             }
-            return bRet;
+            return true;
         }
 
         public void RemoveAvhdAndSetVhdTail()

@@ -161,9 +161,7 @@ namespace HyperVBackup
 
         public bool StartBackup()
         {
-            bool bRet = false;
-            bRet = BackupFile();
-            return bRet;
+            return BackupFile();
         }
 
         public bool DelSnapshot(string snapshot)
@@ -254,7 +252,6 @@ namespace HyperVBackup
             System.Management.ManagementObjectCollection collection = searcher.Get();
             foreach (var job in collection)
             {
-                var name = (string)job["ElementName"];
                 var status = (string)job["JobStatus"];
 
                 if (status.Equals("Job is running"))
@@ -270,7 +267,6 @@ namespace HyperVBackup
             System.Management.ManagementObjectCollection collection = searcher.Get();
             foreach (var job in collection)
             {
-                var name = (string)job["ElementName"];
                 var status = (string)job["JobStatus"];
 
                 if (status.Equals("作业正在运行"))
@@ -355,9 +351,6 @@ namespace HyperVBackup
                     break;
                 }
 
-                FileInfo fi = new FileInfo(enum_disk);
-                long enum_file_length = fi.Length;
-
                 int read_buffer_size = 1024 * 1024 * 2;
                 byte[] read_buffer = new byte[read_buffer_size];
 
@@ -394,7 +387,6 @@ namespace HyperVBackup
                             break;
                         }
 
-                        long complete_size = 0;
                         ulong clr_src_len = (ulong)read_buffer_size;
 
                         if (m_compress_mode == (int)FsCompressMode.COMPRESS_WITH_LZOP)
@@ -438,7 +430,6 @@ namespace HyperVBackup
                         // Counts uncompressed bytes read, so progress is measured against
                         // GetBackupFilesSize whatever the compression.
                         m_llCompletedSize += read_buffer_read_length;
-                        complete_size += read_buffer_read_length;
                         // Cancellation is checked only after each 2 MB block, so a running copy
                         // stops within one block.
                         if (m_bCanceled)
@@ -569,7 +560,7 @@ namespace HyperVBackup
 
             LanFreeDiskInfo lan_free_disk = enum_list[0];
 
-            free_size = (long)lan_free_disk.free_size;
+            free_size = lan_free_disk.free_size;
             disk_path = lan_free_disk.disk_path;
             serialnumber = lan_free_disk.serialnumber;
 
@@ -598,7 +589,7 @@ namespace HyperVBackup
 
                 LanFreeDiskInfo lan_free_disk = enum_list[0];
 
-                free_size = (long)lan_free_disk.free_size;
+                free_size = lan_free_disk.free_size;
                 disk_path = lan_free_disk.disk_path;
                 serialnumber = lan_free_disk.serialnumber;
 
