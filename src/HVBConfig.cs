@@ -74,8 +74,7 @@ namespace HyperVBackup
             if (!File.Exists(filelocation))
             {
                 doc = new XmlDocument();
-                XmlDeclaration xmldecl;
-                xmldecl = doc.CreateXmlDeclaration("1.0", "utf-8", null);
+                XmlDeclaration xmldecl = doc.CreateXmlDeclaration("1.0", "utf-8", null);
                 doc.AppendChild(xmldecl);
 
                 string hostName = Dns.GetHostName();

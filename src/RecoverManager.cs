@@ -23,8 +23,7 @@ namespace HyperVBackup
 
         public static RecoverManager CreateInstance(Guid taskGuid)
         {
-            RecoverManager manager = new RecoverManager(taskGuid);
-            return manager;
+            return new RecoverManager(taskGuid);
         }
 
         Guid m_taskGuid;
@@ -111,8 +110,7 @@ namespace HyperVBackup
 
         public void SetStatus(FsTaskStatus emStatus)
         {
-            FsTaskStatus emNewStatus = emStatus;
-            switch (emNewStatus)
+            switch (emStatus)
             {
                 case FsTaskStatus.FS_TS_CANCELED:
                     // Only the running restore is cancelled; the loop in RealStartRecovery stops

@@ -108,11 +108,9 @@ namespace HyperVBackup {
         }
 
         private static string FoundVHDParent(string diskInfo) {
-            string parent = "";
             XmlDocument VHDInfoXML = new XmlDocument();
             VHDInfoXML.LoadXml(diskInfo);
-            parent = GetPropertyValue("ParentPath", VHDInfoXML);
-            return parent;
+            return GetPropertyValue("ParentPath", VHDInfoXML);
         }
         private static int FoundVHDType(string diskInfo) {
             XmlDocument VHDInfoXML = new XmlDocument();
