@@ -1839,17 +1839,17 @@ namespace HyperVBackup
                 FsVmInfo stVMInfo = new FsVmInfo();
                 FsVmTaskInfo stTaskInfo = new FsVmTaskInfo();
 
-                /*1.unpack the buffer to stucture*/
+                /*unpack the buffer to stucture*/
                 FsVmBackupRequest stBackupRequest = (FsVmBackupRequest)ByteConvertHelper.Bytes2Object(bytesbackupDetail, typeof(FsVmBackupRequest));
                 
                 /*获得任务guid，并创建对应任务的backmanager类对象*/
                 Guid TaskId = CommonUtil2.BytesToGUID(stBackupRequest.task_uuid, 40);
                 HVBLog.WriteLine(String.Format("task guid:"+TaskId.ToString()));
-                /*2.create and intialize a backup server*/
+                /*create and intialize a backup server*/
                 BackManager bServer = BackManager.CreateInstance(TaskId);
 
                 int backup_mode = stBackupRequest.mode;
-                /*2.3 for every vm, we have to  analysetask config info then init then config back server*/
+                /*for every vm, we have to  analysetask config info then init then config back server*/
 
                 for (int i = 0; i < stBackupRequest.vm_count; i++)
                 {
@@ -1932,7 +1932,7 @@ namespace HyperVBackup
 
         private unsafe byte[] OnStartTask(byte[] bytesbackupDetail)
         {
-            /*1.unpack the buffer to stucture*/
+            /*unpack the buffer to stucture*/
             FsVmRWDataRequest Task = (FsVmRWDataRequest)ByteConvertHelper.Bytes2Object(bytesbackupDetail, typeof(FsVmRWDataRequest));
             Guid TaskId = CommonUtil2.BytesToGUID(Task.task_uuid, 40);
             Int32 operation = Task.operation;
@@ -2001,7 +2001,7 @@ namespace HyperVBackup
         private unsafe byte[] OnGetRecoveryStorageFreeSpace(byte[] bytesbackupDetail)
         {
             bool ret= false;
-            /*1.unpack the buffer to stucture*/
+            /*unpack the buffer to stucture*/
             FsVmBackupRequest stBackupRequest = (FsVmBackupRequest)ByteConvertHelper.Bytes2Object(bytesbackupDetail, typeof(FsVmBackupRequest));
 
             string backupdir = CommonUtil2.BytesToString(stBackupRequest.upload_url, 256);
@@ -2041,7 +2041,7 @@ namespace HyperVBackup
 
         private unsafe byte[] OnGetData(byte[] bytesbackupDetail, NetworkStream networkStream)
         {
-            /*1.unpack the buffer to stucture*/
+            /*unpack the buffer to stucture*/
             FsVmRWDataRequest stRWData = (FsVmRWDataRequest)ByteConvertHelper.Bytes2Object(bytesbackupDetail, typeof(FsVmRWDataRequest));
 
             Guid TaskId = CommonUtil2.BytesToGUID(stRWData.task_uuid, 40);
@@ -2334,7 +2334,7 @@ namespace HyperVBackup
                 networkStream.WriteTimeout = 1000 * 10;
                 while (recv_len < left_need_recv_len)
                 {
-                    /*1.read response packet*/
+                    /*read response packet*/
 
                     //read packet head
                     byte[] byteDataHead = new byte[ACK_PACK_LEN];
@@ -2442,7 +2442,7 @@ namespace HyperVBackup
 
         private unsafe byte[] OnGetFiles(byte[] bytesbackupDetail)
         {
-            /*1.unpack the buffer to stucture*/
+            /*unpack the buffer to stucture*/
             FsVmRWDataRequest stRWData = (FsVmRWDataRequest)ByteConvertHelper.Bytes2Object(bytesbackupDetail, typeof(FsVmRWDataRequest));  //得到数据包以获得backup任务的guid
 
             //获得路径信息
@@ -2550,7 +2550,7 @@ namespace HyperVBackup
             /*获取被恢复成新虚机的UUID*/
             string vmuuid = "";
             {
-                /*1.unpack the buffer to stucture*/
+                /*unpack the buffer to stucture*/
                 FsVmBackupRequest stRecoverS = (FsVmBackupRequest)ByteConvertHelper.Bytes2Object(bytesbackupDetail, typeof(FsVmBackupRequest));  //得到数据包以获得backup任务的guid
 
                 for (int i = 0; i < stRecoverS.vm_count; i++)
@@ -2565,10 +2565,10 @@ namespace HyperVBackup
                         byteVMInfo[j] = stRecoverS.vm_infos[i * length + j];
                     stVMInfo = (FsVmInfo)ByteConvertHelper.Bytes2Object(byteVMInfo, stVMInfo.GetType());
                     Guid VMId = CommonUtil2.BytesToGUID(stVMInfo.vm_uuid, 40);
-                    /*4. set the vmid*/
+                    /*set the vmid*/
                     string orgvmuuid = VMId.ToString().ToUpper();
 
-                    /*4.1 read the VMMAp.xml to get the rename vm uuid*/
+                    /*read the VMMAp.xml to get the rename vm uuid*/
                     string xmlpath = VirtualMachine.execu_path + "VMMap.xml";
                     if (File.Exists(xmlpath))
                     {
@@ -2589,7 +2589,7 @@ namespace HyperVBackup
                     break;
                 }
 
-                /*3.packe the buffer*/
+                /*packe the buffer*/
                 FsVmTaskInfo stTaskInfo = new FsVmTaskInfo();
                 int responselen = Marshal.SizeOf(typeof(FsVmRecoverReponse));
                 //包头
@@ -2734,13 +2734,13 @@ namespace HyperVBackup
             FsVmInfo stVMInfo = new FsVmInfo();
             FsVmTaskInfo stTaskInfo = new FsVmTaskInfo();
 
-            /*1.unpack the buffer to stucture*/
+            /*unpack the buffer to stucture*/
             FsVmRecoverRequest stRecoverS = (FsVmRecoverRequest)ByteConvertHelper.Bytes2Object(bytesPacketDetail, typeof(FsVmRecoverRequest));  //得到数据包以获得backup任务的guid
 
 
             /*获得任务guid，并创建对应任务的backmanager类对象*/
             Guid guidTask = CommonUtil2.BytesToGUID(stRecoverS.task_uuid, 40);
-            /*2.create and intialize a backup server*/
+            /*create and intialize a backup server*/
             RecoverManager rManager = RecoverManager.CreateInstance(guidTask);
             m_RevTasks.Add(guidTask, rManager);
 
@@ -2792,7 +2792,7 @@ namespace HyperVBackup
                     temp_dir = HVBConfig.GetInstance().GetRestoreDir();
                 }
 
-                /*5.根据下发的信息，初始化并配置每一个恢复的子任务信息*/
+                /*根据下发的信息，初始化并配置每一个恢复的子任务信息*/
 
                 rManager.AddRecover(VMUUIDStr, sVMName, download_url, restore_dir, lanfree_target, lanfree_lun_number,
                      stVMInfo.compress_mode, stRecoverS.cover, stRecoverS.mode, temp_dir,org_full_path);
