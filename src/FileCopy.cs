@@ -187,7 +187,7 @@ namespace HyperVBackup
         /// Returns the byte count the server already holds for the upload target, 0 on 404, or -1
         /// when the HEAD request itself fails.
         /// </summary>
-        public long GetServerUploadFileLenth(string url)
+        public long GetServerUploadFileLength(string url)
         {
 
             double sourceLength = 0;
@@ -237,7 +237,7 @@ namespace HyperVBackup
                 // resume offset is counted only once across retries. For example, 0, then 400,
                 // then 650 leaves a net of 650.
                 m_llCopyedFiles -= sourceLength;
-                sourceLength = GetServerUploadFileLenth(address);
+                sourceLength = GetServerUploadFileLength(address);
                 if (sourceLength == -1)
                 {
                     HVBLog.WriteLine(string.Format("get dest file length failed, upload failed"));

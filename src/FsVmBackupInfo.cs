@@ -17,7 +17,7 @@ namespace HyperVBackup
         public int _bk_type;//0- full, 1-incr   type备份类型:0-全量,1-增量
         public int _compress_format;//0-None, 1-lzo 压缩方式:0-None,1-lzo
         public int _storage_format;//0-file, 1-block  存储格式:0-file,1-块
-        public int _transoprt_mode;//0-san,1 net传输方式:0-san,1-net
+        public int _transport_mode;//0-san,1 net传输方式:0-san,1-net
         public int _bk_mode;//0-file, 1-daemon     备份模式:0-文件,1-快照
         public long _vm_size;       //int64 虚拟机大小
         public long _bk_flag;//备份标志位

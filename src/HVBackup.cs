@@ -47,7 +47,7 @@ namespace HyperVBackup
 	        
             public string _full_storage_path; 	    // 最终存储路径
 	        public string _lun_path;      	        // 虚机存储的物理设备的路径（提供给存储方案vender的光驱映射使用）
-            public int _transoprt_mode;             // 传输模式：hotadd;san;nbd【通过表结构等方式进行传输生成最终点时候的传输模式】
+            public int _transport_mode;             // 传输模式：hotadd;san;nbd【通过表结构等方式进行传输生成最终点时候的传输模式】
             public int _bk_mode;                    // 生成备份点的模式：full-backup;incrazement-backup
             public int _is_finish;                  // 备份完成的标记：0：未完成 1：已完成
             

@@ -982,10 +982,10 @@ namespace HyperVBackup
                     switch(stAgentBasicInfo.os_version_str)
                     {
                         case "Microsoft Windows Server 2016 Standard":
-                            stAgentBasicInfo.os_version_int = 24;
+                            stAgentBasicInfo.os_version_int = (int)FsAgetnOsType.WIN_SERVER_16_X64;
                             break;
                         default:
-                            stAgentBasicInfo.os_version_int = 0;
+                            stAgentBasicInfo.os_version_int = (int)FsAgetnOsType.OTHER_OS;
                             break;
                     }
 
@@ -1364,7 +1364,7 @@ namespace HyperVBackup
 
                 }
                 else if (field.Name == "transport_mode")
-                    backuppoint_info._transoprt_mode = Int32.Parse(field.InnerText);
+                    backuppoint_info._transport_mode = Int32.Parse(field.InnerText);
                 else if (field.Name == "serialnumber")
                     backuppoint_info._serialnumber = field.InnerText;
                 else if (field.Name == "snap_label")
@@ -1387,7 +1387,7 @@ namespace HyperVBackup
             localBackupPointInfo config_point_info;
             config_point_info._bk_flag = config_point_info._vm_size = config_point_info._bk_timestamp = 0;
             config_point_info._compress_format = config_point_info._bk_type = config_point_info._task_id =
-            config_point_info._transoprt_mode = config_point_info._storage_format = config_point_info._is_finish =
+            config_point_info._transport_mode = config_point_info._storage_format = config_point_info._is_finish =
             config_point_info._bk_mode = 0;
 
             config_point_info._snap_label = config_point_info._serialnumber =
@@ -1417,7 +1417,7 @@ namespace HyperVBackup
             response_point_info._bk_type = config_point_info._bk_type;
             response_point_info._compress_format = config_point_info._compress_format;
             response_point_info._storage_format = config_point_info._storage_format;
-            response_point_info._transoprt_mode = config_point_info._transoprt_mode;
+            response_point_info._transport_mode = config_point_info._transport_mode;
             response_point_info._bk_mode = config_point_info._bk_mode;
             response_point_info._vm_size = config_point_info._vm_size;
             response_point_info._bk_flag = config_point_info._bk_flag;
@@ -1547,7 +1547,7 @@ namespace HyperVBackup
             localBackupPointInfo config_point_info;
             config_point_info._bk_flag = config_point_info._vm_size = config_point_info._bk_timestamp = 0;
             config_point_info._compress_format = config_point_info._bk_type = config_point_info._task_id =
-            config_point_info._transoprt_mode = config_point_info._storage_format = config_point_info._is_finish =
+            config_point_info._transport_mode = config_point_info._storage_format = config_point_info._is_finish =
             config_point_info._bk_mode = 0;
 
             config_point_info._snap_label = config_point_info._serialnumber =
@@ -1574,7 +1574,7 @@ namespace HyperVBackup
             response_point_info._bk_type = config_point_info._bk_type;
             response_point_info._compress_format = config_point_info._compress_format;
             response_point_info._storage_format = config_point_info._storage_format;
-            response_point_info._transoprt_mode = config_point_info._transoprt_mode;
+            response_point_info._transport_mode = config_point_info._transport_mode;
             response_point_info._bk_mode = config_point_info._bk_mode;
             response_point_info._vm_size = filesize;
             response_point_info._bk_flag = config_point_info._bk_flag;
