@@ -22,7 +22,12 @@ namespace HVBackup.Tests
         {
             string log = Agent.Dir + "LOG/log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
             File.Move(log, log + ".saved");
-            Directory.CreateDirectory(log);
+            // The agent may log the end of a session at any time; a log file it makes gives way.
+            while (!Directory.Exists(log))
+            {
+                try { Directory.CreateDirectory(log); }
+                catch (IOException) { File.Delete(log); }
+            }
             try
             {
                 using (AgentClient client = new AgentClient())
@@ -31,7 +36,11 @@ namespace HVBackup.Tests
             finally
             {
                 Directory.Delete(log);
-                File.Move(log + ".saved", log);
+                while (File.Exists(log + ".saved"))
+                {
+                    try { File.Move(log + ".saved", log); }
+                    catch (IOException) { File.Delete(log); }
+                }
             }
         }
 
