@@ -13,7 +13,7 @@ namespace HyperVBackup
             Boolean first = true;
             // The named mutex makes the agent single-instance: first is true only in the process
             // that created it, and any other process just prints a message.
-            Mutex mutext = new Mutex(true, "TALVAREN_HBVBackupService", out first);
+            Mutex mutex = new Mutex(true, "TALVAREN_HBVBackupService", out first);
             if (first)
             {
                 HVBLog.LogInit();
@@ -22,7 +22,7 @@ namespace HyperVBackup
                 // Curl stays initialized for as long as StartListen runs, and is cleaned up only
                 // after it returns.
                 Curl.GlobalCleanup();
-                mutext.ReleaseMutex();
+                mutex.ReleaseMutex();
             }
             else
             {
