@@ -102,6 +102,8 @@ namespace HVBackup.Tests
                 Upload(client, task, FsDataOperation.FS_WRITE_DATA, "d1_S1.avhd", Diff);
                 Upload(client, task, FsDataOperation.FS_WRITE_DATA, "d1.vhd", Base);
                 Upload(client, task, FsDataOperation.FS_WRITE_DATA, "data_disk.vhd", Data);
+                // The agent acknowledges a chunk before it writes it.
+                Agent.WaitFor(() => new FileInfo(folder + "Virtual Hard Disks/data disk.vhd").Length == Data.Length);
                 Assert.Equal(Data, File.ReadAllBytes(folder + "Virtual Hard Disks/data disk.vhd"));
 
                 Assert.Equal(FsTaskStatus.FS_TS_FINISH, StartAndWait(client, task, 0));
